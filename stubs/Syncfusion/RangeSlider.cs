@@ -8,26 +8,10 @@ namespace Syncfusion.Windows.Controls.Input
 {
     public class RangeStartChagedEventArgs : EventArgs
     {
-        public RangeStartChagedEventArgs(double oldValue, double newValue)
-        {
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public double OldValue { get; }
-        public double NewValue { get; }
     }
 
     public class RangeEndChagedEventArgs : EventArgs
     {
-        public RangeEndChagedEventArgs(double oldValue, double newValue)
-        {
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public double OldValue { get; }
-        public double NewValue { get; }
     }
 
     public class SfRangeSlider : UserControl
@@ -94,14 +78,14 @@ namespace Syncfusion.Windows.Controls.Input
         {
             var s = (SfRangeSlider)d;
             s.SyncSliders();
-            s.RangeStartChanged?.Invoke(s, new RangeStartChagedEventArgs((double)e.OldValue, (double)e.NewValue));
+            s.RangeStartChanged?.Invoke(s, new RangeStartChagedEventArgs());
         }
 
         private static void OnRangeEndChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var s = (SfRangeSlider)d;
             s.SyncSliders();
-            s.RangeEndChanged?.Invoke(s, new RangeEndChagedEventArgs((double)e.OldValue, (double)e.NewValue));
+            s.RangeEndChanged?.Invoke(s, new RangeEndChagedEventArgs());
         }
 
         private void SyncSliders()

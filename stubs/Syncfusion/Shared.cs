@@ -28,15 +28,16 @@ namespace Syncfusion.Windows.Shared
             new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, CoerceValue));
 
         public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register(
-            nameof(MinValue), typeof(double), typeof(DoubleTextBox), new PropertyMetadata(double.MinValue));
+            nameof(MinValue), typeof(double), typeof(DoubleTextBox), new PropertyMetadata(double.MinValue, OnLimitsChanged));
 
         public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register(
-            nameof(MaxValue), typeof(double), typeof(DoubleTextBox), new PropertyMetadata(double.MaxValue));
+            nameof(MaxValue), typeof(double), typeof(DoubleTextBox), new PropertyMetadata(double.MaxValue, OnLimitsChanged));
 
         public static readonly DependencyProperty NumberDecimalDigitsProperty = DependencyProperty.Register(
             nameof(NumberDecimalDigits), typeof(int), typeof(DoubleTextBox), new PropertyMetadata(2, (d, e) => ((DoubleTextBox)d).ShowValue()));
 
         private bool _typing;
+        private bool _showing;
 
         public DoubleTextBox()
         {
@@ -70,6 +71,9 @@ namespace Syncfusion.Windows.Shared
         /// <summary>Raised with the old and new Value whenever Value changes.</summary>
         public event PropertyChangedCallback ValueChanged;
 
+        private static void OnLimitsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
+            d.CoerceValue(ValueProperty);
+
         private static object CoerceValue(DependencyObject d, object value)
         {
             var box = (DoubleTextBox)d;
@@ -87,13 +91,16 @@ namespace Syncfusion.Windows.Shared
 
         private void ShowValue()
         {
-            Text = Value.HasValue ? Value.Value.ToString("F" + Math.Max(0, NumberDecimalDigits), CultureInfo.CurrentCulture) : "";
+            _showing = true;
+            try { Text = Value.HasValue ? Value.Value.ToString("F" + Math.Max(0, NumberDecimalDigits), CultureInfo.CurrentCulture) : ""; }
+            finally { _showing = false; }
         }
 
         protected override void OnTextChanged(TextChangedEventArgs e)
         {
             base.OnTextChanged(e);
-            if (double.TryParse(Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double v))
+            // Text shown for a set Value is rounded to NumberDecimalDigits; only typed text sets Value.
+            if (!_showing && double.TryParse(Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double v))
             {
                 _typing = true;
                 try { Value = v; }

@@ -836,7 +836,7 @@ namespace Galsavel._3DViewerV2
             // Enable plane interaction only if ruler is OFF
             SetPlaneInteractionEnabled(ChkRuler.IsChecked != true);
             _cubeAxes?.SetCamera(_renderer.GetActiveCamera());
-            // Sliders + initial slices (only once per viewer session)
+            // Sliders + initial slices (only once per load)
             if (!_planesBoundOnce)
             {
                 // While this flag is set, the ValueChanged handlers ignore the changes, so setting
@@ -869,7 +869,10 @@ namespace Galsavel._3DViewerV2
             }
             else
             {
-                // keep the same selected slices across updates
+                // keep the same selected slices across updates; the ranges grow to the appended extent
+                XSlider.Maximum = _extent[1];
+                YSlider.Maximum = _extent[3];
+                ZSlider.Maximum = _extent[5];
                 _planeX.SetSliceIndex((int) XSlider.Value);
                 _planeY.SetSliceIndex((int) YSlider.Value);
                 _planeZ.SetSliceIndex((int) ZSlider.Value);
@@ -992,7 +995,7 @@ namespace Galsavel._3DViewerV2
             {
                 d.Description = "Select a folder containing 2D slices (tif/png/jpg).";
                 d.ShowNewFolderButton = false;
-                if (d.ShowDialog() != DialogResult.OK)
+                if (d.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                     return null;
                 return d.SelectedPath;
             }
