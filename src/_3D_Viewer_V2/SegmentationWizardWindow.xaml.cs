@@ -549,7 +549,7 @@ namespace _3D_Viewer_V2
         public int SeedGrowMaxJump
         {
             get => _seedGrowMaxJump;
-            set { _seedGrowMaxJump = Math.Max(1, Math.Min(2000, value)); On(nameof(SeedGrowMaxJump)); }
+            set { _seedGrowMaxJump = Math.Max(1, Math.Min(2000, value)); On(nameof(SeedGrowMaxJump)); UpdateThresholdInfo(); }
         }
 
 
@@ -1400,7 +1400,7 @@ namespace _3D_Viewer_V2
 
             ThresholdInfo =
                 $"Mode: {ThresholdMode} | Low={low}, High={high} | Kernel={KernelSize} | KeepLargestN={KeepLargestN} | " +
-                $"SeedGrow: max={SeedGrowMaxComponents}, jump={SeedGrowMaxCentroidJump}px, round={SeedGrowRoundRadius}, minArea={SeedGrowMinArea} | Ctrl+Wheel zoom";
+                $"SeedGrow: max={SeedGrowMaxComponents}, jump={SeedGrowMaxJump}px, round={SeedGrowRoundRadius}, minArea={SeedGrowMinArea} | Ctrl+Wheel zoom";
         }
         private void ClearMaskState()
         {
@@ -1771,6 +1771,7 @@ namespace _3D_Viewer_V2
         {
             _selectedComponents.Clear();
             ComponentInfo = $"Components: {Math.Max(0, _ccCount - 1)} | Selected: 0";
+            SyncListSelectionFromHashSet();
             if (ShowThresholdPreview && _mask != null && _ccLabels != null)
                 ThresholdPreviewBitmap = ThresholdPreviewRenderer.ToOverlay(_mask, _ccLabels, _selectedComponents, 110, 180);
         }
@@ -1806,6 +1807,7 @@ namespace _3D_Viewer_V2
             if (best > 0) _selectedComponents.Add(best);
 
             ComponentInfo = $"Components: {Math.Max(0, _ccCount - 1)} | Selected: {_selectedComponents.Count} (largest area={bestArea})";
+            SyncListSelectionFromHashSet();
 
             if (ShowThresholdPreview && _mask != null && _ccLabels != null)
                 ThresholdPreviewBitmap = ThresholdPreviewRenderer.ToOverlay(_mask, _ccLabels, _selectedComponents, 110, 180);
