@@ -545,9 +545,13 @@ namespace _3D_Viewer_V2
                 if (cmbPreviewMode != null && s.ComboValues != null && s.ComboValues.TryGetValue(nameof(cmbPreviewMode), out var idx))
                     cmbPreviewMode.SelectedIndex = idx;
                 // Print intent is clamped to indices 0 to 4 and repair strength to 0 to 2. The
-                // preview-mode, cutaway and plinth indices are applied as stored.
+                // preview-mode, cutaway and plinth indices are applied as stored. The loaded print
+                // intent must not apply its profile over the values restored above.
+                bool guidedLoaded = _guidedWorkflowLoaded;
+                _guidedWorkflowLoaded = false;
                 if (cmbPrintIntent != null && s.ComboValues != null && s.ComboValues.TryGetValue(nameof(cmbPrintIntent), out var pi))
                     cmbPrintIntent.SelectedIndex = Math.Max(0, Math.Min(4, pi));
+                _guidedWorkflowLoaded = guidedLoaded;
                 if (cmbRepairStrength != null && s.ComboValues != null && s.ComboValues.TryGetValue(nameof(cmbRepairStrength), out var rs))
                     cmbRepairStrength.SelectedIndex = Math.Max(0, Math.Min(2, rs));
                 if (cmbCutawayDir != null && s.ComboValues != null && s.ComboValues.TryGetValue(nameof(cmbCutawayDir), out var cutawayDirIdx))
@@ -578,6 +582,53 @@ namespace _3D_Viewer_V2
         private void LoadSettingsFromFile()
         {
             LoadSettingsFromPathInternal(GetSettingsFilePath());
+        }
+
+        /// <summary>
+        /// Puts the tuning controls at their starting values, the same controls a settings file
+        /// restores. The spacing fields keep their XAML value and the folder and range fields are
+        /// filled by LoadSliceFiles. The guided workflow applies its print-intent profile over
+        /// these once it has loaded.
+        /// </summary>
+        private void LoadDefaults()
+        {
+            sldScale.Value = 100; sldPolish.Value = 50; sldZSkip.Value = 1;
+            // Window 255 at level 128 passes the grey values through almost unchanged.
+            sldWindow.Value = 255; sldLevel.Value = 128;
+            sldCropX.Value = 100; sldCropY.Value = 100;
+            sldGaussianSigma.Value = 1; sldGaussianK.Value = 0;
+            sldSobelAlpha.Value = 0.6; sldSobelK.Value = 3;
+            sldFloodTol.Value = 10;
+            sldClose.Value = 0; sldOpen.Value = 0;
+            sldShrink.Value = 1;
+            sldRoiZ.Value = 25; sldZGapMax.Value = 2; sldMissingSliceMaxRun.Value = 1;
+            sldClose3DRadius.Value = 1;
+            sldCannyLow.Value = 50; sldCannyHigh.Value = 150;
+            sldEdgeClose.Value = 0;
+            sldCutawayPct.Value = 50; sldCutawayDetailPct.Value = 15;
+            sldCutawayThicken.Value = 1;
+            sldPlinthSlices.Value = 40; sldPlinthSquare.Value = 55;
+            sldPlinthCircle.Value = 45; sldPlinthPole.Value = 3;
+            // The smoothing sliders follow the polish slider.
+            ApplyPolishFromSimpleSlider();
+
+            chkGaussian.IsChecked = true;
+            chkFillZGaps.IsChecked = true; chkFillMissingSlices.IsChecked = true; chkClose3D.IsChecked = true;
+            chkBuildFull.IsChecked = true;
+            chkExportImgOriginal.IsChecked = true; chkExportImgMask.IsChecked = true; chkExportImgMasked.IsChecked = true;
+            chkLimitMesh.IsChecked = true;
+
+            tbMinArea.Text = "500";
+            tbOuterContourMinArea.Text = "800";
+            txtMaxTriangles.Text = "600000";
+
+            // The overlay (2) shows the slice with its mask in red; the plinth goes at the end of
+            // the stack (1); the detail preset starts at fine detail (2).
+            cmbPreviewMode.SelectedIndex = 2;
+            cmbRepairStrength.SelectedIndex = 1;
+            cmbCutawayDir.SelectedIndex = (int)CutawayDirection.Left;
+            cmbPlinthPos.SelectedIndex = 1;
+            cmbPresets.SelectedIndex = 2;
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace _3D_Viewer_V2
         private bool _guidedWorkflowLoaded;
         private readonly string _datasetPath;
         private readonly vtkImageData _volumeForSpacing;
-        private readonly Func<string, double, (byte[], int, int)> _decode;
+        private readonly Func<string, double, (byte[] Gray, int W, int H)> _decode;
         private string _currentFolder;
         private readonly DispatcherTimer _debounce;
         private string _lastSettingsPath;

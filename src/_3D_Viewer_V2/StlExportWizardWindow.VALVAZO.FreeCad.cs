@@ -35,6 +35,39 @@ namespace _3D_Viewer_V2
             ApplyPresetByIndex(cmbPresets?.SelectedIndex ?? 2);
             QueuePreview();
         }
+
+        /// <summary>
+        /// Detail presets in cmbPresets' order: 0 draft, 1 balanced, 2 fine. Each sets the decode
+        /// scale, Z step, polish and triangle budget; any other index gets the fine preset.
+        /// </summary>
+        private void ApplyPresetByIndex(int index)
+        {
+            switch (index)
+            {
+                case 0: // draft: half resolution, every second slice, more smoothing
+                    sldScale.Value = 50;
+                    sldZSkip.Value = 2;
+                    sldPolish.Value = 70;
+                    txtMaxTriangles.Text = "300000";
+                    break;
+                case 1: // balanced
+                    sldScale.Value = 75;
+                    sldZSkip.Value = 1;
+                    sldPolish.Value = 50;
+                    txtMaxTriangles.Text = "600000";
+                    break;
+                default: // fine: full resolution, light smoothing
+                    sldScale.Value = 100;
+                    sldZSkip.Value = 1;
+                    sldPolish.Value = 25;
+                    txtMaxTriangles.Text = "1200000";
+                    break;
+            }
+
+            chkLimitMesh.IsChecked = true;
+            ApplyPolishFromSimpleSlider();
+            txtStatus.Text = "Detail preset applied.";
+        }
         #region 3D Viewer helpers
 
         /// <summary>

@@ -43,8 +43,8 @@ namespace _3D_Viewer_V2
                 idx = Clamp((int)Math.Round(sldSlice.Value) - 1, 0, _files.Length - 1);
                 path = _files[idx];
                 mode = cmbPreviewMode.SelectedIndex;
-                // With no preview mode selected, the edge view (3) is used.
-                if (mode < 0) mode = 3;
+                // With no preview mode selected, the overlay view (2) is used: the slice with its mask.
+                if (mode < 0) mode = 2;
             }
             catch
             {

@@ -156,7 +156,7 @@ namespace _3D_Viewer_V2
                     // large external contour parts.
                     var mode = p.OuterContourAllParts
                         ? OuterContourMode.AllLargeParts
-                        : OuterContourMode.LargestPart;
+                        : OuterContourMode.LargestOnly;
 
                     var outerFilled = FillExternalContours(
                         bin,
@@ -529,7 +529,7 @@ namespace _3D_Viewer_V2
             return Marshal.ReadInt32(intPtr);
         }
 
-        private (byte[] Gray, int W, int H) DecodeGrayRobust(string path, double scale01)
+        private (byte[] gray, int w, int h) DecodeGrayRobust(string path, double scale01)
         {
             // Prefer injected decoder (keeps prior behavior when provided).
             try
@@ -594,6 +594,17 @@ namespace _3D_Viewer_V2
         public event EventHandler<MeshPreviewReadyEventArgs> PreviewCompleted;
         public event EventHandler<Exception> PreviewFailed;
 
+        public class MeshPreviewReadyEventArgs : EventArgs
+        {
+            public MeshPreviewReadyEventArgs(vtkPolyData mesh)
+            {
+                Mesh = mesh;
+            }
+
+            // Null when the build produced no volume.
+            public vtkPolyData Mesh { get; }
+        }
+
         public async Task BuildAndPreviewAsync(bool previewOnly)
         {
             if (_files == null || _files.Length == 0) return;
@@ -616,7 +627,7 @@ namespace _3D_Viewer_V2
 
                 if (ResultVolume != null)
                 {
-                    await Render3DAsync(ResultVolume, p, autoCrop: !previewOnly);
+                    await Render3DAsync(ResultVolume, p, validateForPrint: !previewOnly);
 
                     if (previewOnly)
                     {
@@ -755,7 +766,7 @@ namespace _3D_Viewer_V2
                     return;
                 }
 
-                await Render3DAsync(ResultVolume, p, autoCrop: true);
+                await Render3DAsync(ResultVolume, p, validateForPrint: true);
 
                 vtkActor actor = TryGetFirstActorOrNull(_renderer);
 
@@ -777,6 +788,19 @@ namespace _3D_Viewer_V2
 
         public event EventHandler<BuildCompletedEventArgs> BuildCompleted;
         public event EventHandler<Exception> BuildFailed;
+
+        public class BuildCompletedEventArgs : EventArgs
+        {
+            public BuildCompletedEventArgs(vtkImageData volume, vtkActor actor)
+            {
+                Volume = volume;
+                Actor = actor;
+            }
+
+            // Both are null when the build produced no volume.
+            public vtkImageData Volume { get; }
+            public vtkActor Actor { get; }
+        }
 
 
 
