@@ -47,6 +47,9 @@ namespace _3D_Viewer_V2
 
         private void Commit_LostFocus(object sender, RoutedEventArgs e)
         {
+            // This handler runs before the box's own binding writes back on lost focus, so the
+            // edit is pushed to the layer first.
+            (sender as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             _commit?.Invoke();
         }
     }

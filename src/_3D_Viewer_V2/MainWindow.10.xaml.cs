@@ -17,12 +17,9 @@ using _3D_Viewer_V2.Properties;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
-using ImageViewer3D;
 using Kitware.VTK;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Syncfusion.Linq;
-using Syncfusion.SfInput;
 using Syncfusion.Windows.Shared;
 using BitMiracle.LibTiff.Classic;
 using System.Windows.Forms;
@@ -156,7 +153,7 @@ namespace _3D_Viewer_V2
             }
 
             var layer = Layers[SelectedLayerIndex];
-            var path = layer.Name;
+            var path = layer.SourcePath;
 
             // New config from current UI
             var newCfg = CaptureLoadConfig(path);
@@ -206,8 +203,8 @@ namespace _3D_Viewer_V2
 
                     void HookBg(bool on, string msg)
                     {
-                        if (on) UpdateLoadingOverlay(8, "Background", msg);
-                        else UpdateLoadingOverlay(55, "Background", msg);
+                        if (on) UpdateLoadingOverlay(0.08, "Background", msg);
+                        else UpdateLoadingOverlay(0.55, "Background", msg);
                     }
 
                     layer.ApplyConfig(HookBg);
@@ -270,7 +267,7 @@ namespace _3D_Viewer_V2
 
                 build.Source = layer.Source;
 
-                Dispatcher.Invoke(() => UpdateLoadingOverlay(65, "Finalize", "Applying filters + colors on UI thread…"));
+                Dispatcher.Invoke(() => UpdateLoadingOverlay(0.65, "Finalize", "Applying filters + colors on UI thread…"));
 
                 // Clear flag: allow filters to apply when layer is processed
                 layer.SuppressFilters = false;
@@ -281,6 +278,7 @@ namespace _3D_Viewer_V2
 
                 // Copy freshly rebuilt Processed into layer (bg only + 2D)
                 layer.CopyFromProcessedOnly(build.Processed, snap2d);
+                layer.Original = build.Base;
 
                 // If pending 2D existed, consume it now (processed baked). Clear the list.
                 if (has2d)
@@ -312,7 +310,7 @@ namespace _3D_Viewer_V2
                 {
                     RefreshRenderComboLayerList(this);
                     RenderWindow.RenderWindow.Render();
-                    UpdateLoadingOverlay(100, "Finalize", "Done");
+                    UpdateLoadingOverlay(1.0, "Finalize", "Done");
                 });
             }
             finally
@@ -524,7 +522,7 @@ namespace _3D_Viewer_V2
                 Description = "Select output folder for XY / XZ / YZ TIFF stacks"
             };
 
-            if (dlg.ShowDialog() != DialogResult.OK) return;
+            if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
 
             int skip = 1;
 
@@ -921,7 +919,10 @@ namespace _3D_Viewer_V2
                 AddLayer(result.Processed, GuessDatasetName(path));
 
                 if (Layers.Count > 0)
+                {
                     AttachSourceMetadata(Layers[Layers.Count - 1], path, config);
+                    Layers[Layers.Count - 1].Original = result.Base;
+                }
             }
             finally
             {
@@ -942,7 +943,7 @@ namespace _3D_Viewer_V2
                 if (idx == SelectedLayerIndex)
                     ApplyVolumeTintForSelectedLayer();
 
-                if (Volume != null && _renderer != null)
+                if (_volume != null && _renderer != null)
                     _renderer.ResetCameraClippingRange();
 
                 RenderWindow.RenderWindow.Render();
@@ -950,6 +951,168 @@ namespace _3D_Viewer_V2
             });
             win.Owner = this;
             win.Show();
+        }
+
+        /// <summary>The index in Layers of the layer selected in lstLayers, or -1.</summary>
+        private int SelectedLayerIndex => lstLayers?.SelectedItem is VolumeLayer l ? Layers.IndexOf(l) : -1;
+
+        /// <summary>
+        /// Gives the selected layer's volume the opacity curve, colour map (its tint) and blend
+        /// mode its settings now hold.
+        /// </summary>
+        private void ApplyVolumeTintForSelectedLayer()
+        {
+            int idx = SelectedLayerIndex;
+            if (idx >= 0 && idx < Layers.Count)
+                ApplyLayerAppearance(Layers[idx]);
+        }
+
+        /// <summary>
+        /// Publishes a volume as the window's current 3D volume, the one the exports, the slice
+        /// projections and the sample info read, until UpdateVolumeFromComposite replaces it. A
+        /// null volume changes nothing.
+        /// </summary>
+        private void PublishAI3DVolume(vtkImageData volume)
+        {
+            if (volume == null) return;
+            _currentVolumeImage = volume;
+            UpdateVolumeMetadata(volume);
+        }
+
+        /// <summary>
+        /// The physical composite of the visible layers: their processed volumes on the grid of
+        /// the first, combined voxel by voxel by the maximum. Colours take no part. Null when no
+        /// visible layer holds data.
+        /// </summary>
+        private vtkImageData BuildCompositeVolumeFromLayers()
+        {
+            var volumes = Layers.Where(l => l != null && l.IsVisible && l.Processed != null).Select(l => l.Processed).ToList();
+            if (volumes.Count == 0) return null;
+
+            vtkImageData composite = volumes[0];
+            double[] sp = composite.GetSpacing();
+            int[] ext = composite.GetExtent();
+            foreach (var v in volumes.Skip(1))
+            {
+                // Each further layer is resampled onto the first one's grid, so the voxels meet.
+                var reslice = vtkImageReslice.New();
+                reslice.SetInput(v);
+                reslice.SetInterpolationModeToLinear();
+                reslice.SetOutputSpacing(sp[0], sp[1], sp[2]);
+                reslice.SetOutputExtent(ext[0], ext[1], ext[2], ext[3], ext[4], ext[5]);
+                reslice.Update();
+
+                var max = vtkImageMathematics.New();
+                max.SetOperationToMax();
+                max.SetInput1(composite);
+                max.SetInput2(reslice.GetOutput());
+                max.Update();
+                composite = max.GetOutput();
+            }
+            return composite;
+        }
+
+        /// <summary>
+        /// After a 3D update the base layer's unfiltered stack is the window's background volume
+        /// again, and the 2D slice preview, which runs the median, sharpen and denoise filters on
+        /// the CPU, is rendered again with the current settings.
+        /// </summary>
+        private void RecomputeBgDerivedAfter3DUpdate()
+        {
+            if (Layers.Count > 0 && Layers[0].Original != null)
+                _currentBaseVolumeImage = Layers[0].Original;
+            _slicePreview?.RefreshSliceListAndReload();
+        }
+
+        /// <summary>
+        /// Makes the layers' composite the window's current volume, which the exports, the slice
+        /// projections and the sample info read, and refreshes the main mapper.
+        /// </summary>
+        private void UpdateVolumeFromComposite(vtkImageData composite)
+        {
+            if (composite == null) return;
+            _currentVolumeImage = composite;
+            _resliceXY?.SetInput(composite);
+            _resliceXZ?.SetInput(composite);
+            _resliceYZ?.SetInput(composite);
+            UpdateVolumeMetadata(composite);
+            _volumeMapper?.Modified();
+            _renderer?.ResetCameraClippingRange();
+        }
+
+        /// <summary>
+        /// Shows a layer's load settings (slice range, scale, skip, voxel sizes, filters) in the
+        /// load-setting controls. A layer without settings leaves them as they are.
+        /// </summary>
+        private void ShowActiveLayerInConfigUI(VolumeLayer layer)
+        {
+            var cfg = layer?.Config;
+            if (cfg == null) return;
+            updnSliceMin.Value = cfg.MinSlice;
+            updnSliceMax.Value = cfg.MaxSlice;
+            updn2DScale.Value = cfg.ResizePercent;
+            updnSkipImages.Value = cfg.SkipInterval;
+            updn2DXYVoxel.Value = cfg.VoxelX;
+            updn2DZVoxel.Value = cfg.VoxelZ;
+            chkGaussian.IsChecked = cfg.DoGaussian;
+            updnGaussianSigma.Value = cfg.GaussianSigma;
+            chkInvert.IsChecked = cfg.DoInvert;
+            chkNormalize.IsChecked = cfg.DoNormalize;
+            chkMedian.IsChecked = cfg.DoMedian;
+            updnMedianKernel.Value = cfg.MedianKernelSize;
+            chkSharpen.IsChecked = cfg.DoSharpen;
+            chxExportImageswhenLoading.IsChecked = cfg.SaveOnLoad;
+        }
+
+        /// <summary>
+        /// Gives a rebuilt layer the window's current look: its own appearance, the view's
+        /// sampling quality and lighting, and the crop of the sliders of the axes named (1 = X,
+        /// 2 = Y, 3 = Z; an axis not named stays whole), as percents of the layer's own bounds.
+        /// </summary>
+        private static void PrepareLayerUi(MainWindow w, VolumeLayer layer, params int[] cropAxes)
+        {
+            if (layer?.Mapper == null) return;
+            w.ApplyLayerAppearance(layer);
+            w.ApplyVolumeSamplingQuality(w._currentQualityPreset);
+            w.ApplyLightingFromUI();
+
+            vtkImageData img = layer.Mapper.GetInput();
+            if (img == null) return;
+            double[] b = img.GetBounds();
+            double[] planes = (double[])b.Clone();
+            var sliders = new[] { w.rsCropX, w.rsCropY, w.rsCropZ };
+            foreach (int axis in cropAxes)
+            {
+                var rs = sliders[axis - 1];
+                if (rs == null) continue;
+                int i = 2 * (axis - 1);
+                double span = b[i + 1] - b[i];
+                planes[i] = b[i] + Math.Min(rs.RangeStart, rs.RangeEnd) / 100.0 * span;
+                planes[i + 1] = b[i] + Math.Max(rs.RangeStart, rs.RangeEnd) / 100.0 * span;
+            }
+            layer.Mapper.CroppingOn();
+            layer.Mapper.SetCroppingRegionPlanes(planes[0], planes[1], planes[2], planes[3], planes[4], planes[5]);
+            layer.Mapper.Modified();
+        }
+
+        /// <summary>
+        /// The load settings the controls show for the selected layer, kept so later edits can be
+        /// told from them; null when no selected layer is linked to a source.
+        /// </summary>
+        private LoadConfig CaptureLayerControlSnapshot()
+        {
+            int idx = SelectedLayerIndex;
+            string path = idx >= 0 && idx < Layers.Count ? Layers[idx].SourcePath : null;
+            return string.IsNullOrWhiteSpace(path) ? null : CaptureLoadConfig(path);
+        }
+
+        /// <summary>
+        /// Redraws the list of the layers the render combines, so a change that raises no
+        /// notification (a layer's name) shows too.
+        /// </summary>
+        private static void RefreshRenderComboLayerList(MainWindow w)
+        {
+            w.lstLayers?.Items.Refresh();
         }
 
         private void chkIgnoreQuality_Click(object sender, RoutedEventArgs e)

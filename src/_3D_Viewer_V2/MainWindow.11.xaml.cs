@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Syncfusion.Windows.Shared;
 using System;
 using System.CodeDom;
+using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
@@ -25,8 +26,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using static _3D_Viewer_V2.Dictionaries;
-using static _3D_Viewer_V2.PreviewWindow;
 using static System.Net.WebRequestMethods;
 using DialogResult = System.Windows.Forms.DialogResult;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
@@ -251,6 +250,59 @@ namespace _3D_Viewer_V2
             public vtkVolumeProperty Property { get; set; }
             public vtkPiecewiseFunction OpacityTf { get; set; }
             public vtkColorTransferFunction ColorTf { get; set; }
+
+            /// <summary>
+            /// The load settings the layer was built with; kept in SourceState, where
+            /// AttachSourceMetadata puts them.
+            /// </summary>
+            internal LoadConfig Config
+            {
+                get => SourceState as LoadConfig;
+                set => SourceState = value;
+            }
+            /// <summary>The stack the layer stands for (its SourcePath).</summary>
+            public string Source => SourcePath;
+            /// <summary>2D steps waiting for the next 3D update, which bakes them into Processed.</summary>
+            public List<Processing> Pending2DProcessings { get; set; }
+            /// <summary>While set, ApplyConfig goes by the unfiltered Original instead of Processed.</summary>
+            public bool SuppressFilters { get; set; }
+            /// <summary>The layer's unfiltered (background) volume, when it is known.</summary>
+            public vtkImageData Original { get; set; }
+            /// <summary>The filtered volume the layer shows: its mapper's input.</summary>
+            public vtkImageData Processed
+            {
+                get => Mapper?.GetInput();
+                set { Mapper?.SetInput(value); Mapper?.Modified(); }
+            }
+
+            /// <summary>
+            /// Recomputes the layer's display intensity under Config: the brightest scalar of
+            /// Original while SuppressFilters is set (when there is one), else of Processed, times
+            /// the overall opacity; the mapper is marked changed. progress, when given, hears
+            /// (true, …) as the work starts and (false, …) when it is done.
+            /// </summary>
+            internal void ApplyConfig(Action<bool, string> progress)
+            {
+                progress?.Invoke(true, "Applying the settings of " + Name + "…");
+                vtkImageData basis = SuppressFilters && Original != null ? Original : Processed;
+                if (basis != null && Config != null)
+                    Config.DisplayIntensity = basis.GetScalarRange()[1] * OverallOpacity;
+                Mapper?.Modified();
+                progress?.Invoke(false, "Settings of " + Name + " applied.");
+            }
+
+            /// <summary>
+            /// Takes a rebuilt processed volume as the layer's own copy and shows it; Original is
+            /// kept. The 2D steps baked into it leave Pending2DProcessings, so none runs twice.
+            /// </summary>
+            internal void CopyFromProcessedOnly(vtkImageData processed, List<Processing> baked2D)
+            {
+                if (processed == null) return;
+                var copy = vtkImageData.New();
+                copy.DeepCopy(processed);
+                Processed = copy;
+                Pending2DProcessings?.RemoveAll(p => baked2D != null && baked2D.Contains(p));
+            }
 
             bool _isVisible = true;
             double _overallOpacity = 0.6;

@@ -80,7 +80,7 @@ namespace _3D_Viewer_V2
             }
         }
 
-        private class LoadConfig
+        internal class LoadConfig
         {
             public string Path;
             public int MinSlice;
@@ -99,6 +99,7 @@ namespace _3D_Viewer_V2
             public bool DoSharpen;
             public bool DoEqualize;
             public bool SaveOnLoad;
+            public double DisplayIntensity;     // the layer's brightest scalar times its overall opacity (VolumeLayer.ApplyConfig)
         }
 
         private sealed class CameraState
@@ -645,6 +646,7 @@ namespace _3D_Viewer_V2
             public double AdjustedVoxelX;
             public double AdjustedVoxelY;
             public double AdjustedVoxelZ;
+            public string Source;                   // the stack the volume stands for (a layer's source path)
         }
 
         private class CameraPreset

@@ -3,9 +3,7 @@ using Emgu.CV.CvEnum;
 using Kitware.VTK;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Syncfusion.Licensing;
 using Syncfusion.Windows.Shared;
-using Syncfusion.Windows.Tools;
 using System;
 using System.Drawing;
 using System.IO;
@@ -358,6 +356,7 @@ namespace _3D_Viewer_V2
                 // cropping and lighting are applied again afterwards to match the current UI.
                 layer.Mapper.SetInput(result.Processed);
                 layer.Mapper.Modified();
+                layer.Original = result.Base;
 
                 AttachSourceMetadata(layer, layer.SourcePath, cfg);
                 layer.SourceStatus = "Updated " + DateTime.Now.ToString("HH:mm:ss");

@@ -4,7 +4,6 @@ using Emgu.CV.Structure;
 using Kitware.VTK;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Syncfusion.Windows.Controls.Input;
 using Syncfusion.Windows.Shared;
 using System;
 using System.Drawing;

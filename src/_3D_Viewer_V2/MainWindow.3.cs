@@ -221,9 +221,9 @@ namespace _3D_Viewer_V2
                     return;
                 }
 
-                // maxVoxels is 1000 in this call. The returned scale is a fraction, shown and
+                // maxMegabytes is 1000 in this call. The returned scale is a fraction, shown and
                 // stored as a whole percent by truncating, so 0.456 becomes 45.
-                var (suggestedScale, suggestedSkip) = EstimateSafeScaleAndSkip(files, maxVoxels: 1000);
+                var (suggestedScale, suggestedSkip) = EstimateSafeScaleAndSkip(files, maxMegabytes: 1000);
 
                 // Apply to UI controls
                 updn2DScale.Value = (int)(suggestedScale * 100);

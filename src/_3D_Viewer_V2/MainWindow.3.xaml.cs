@@ -2,7 +2,6 @@ using Emgu.CV;
 using Emgu.CV.Structure;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Syncfusion.Licensing;
 using Syncfusion.Windows.Shared;
 using Kitware.mummy.Runtime;
 using Kitware.VTK;

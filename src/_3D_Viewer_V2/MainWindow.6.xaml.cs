@@ -17,13 +17,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Collections.Concurrent;
-using Syncfusion.Windows.Shared;
 using System.Windows.Controls;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using Emgu.CV.Util;
-using Emgu.CV.Flann;
 using System.Runtime.InteropServices;
 using VTKImageData = Kitware.VTK.vtkImageData;
 using _3D_Viewer_V2;
@@ -827,6 +825,62 @@ namespace _3D_Viewer_V2
             _exportWindow?.SetProgress(1.0);
             _exportWindow?.SetBusy($"Video export complete ({totalFrames} frames).");
             LogToExportWindow($"MP4 export completed: {outputPath}.");
+        }
+
+        /// <summary>
+        /// The state a rendered frame shows: the current view taken as a stamp, with the frame
+        /// itself, decoded 80 px wide as CaptureThumbnail does, as its thumbnail. The thumbnail is
+        /// frozen so the encoding pass can read the state off the UI thread.
+        /// </summary>
+        private Stamp ExtractStampStateFromBitmap(System.Drawing.Bitmap bmp)
+        {
+            Stamp state = CaptureCurrentStamp();
+
+            using (var ms = new MemoryStream())
+            {
+                bmp.Save(ms, ImageFormat.Png);
+                ms.Position = 0;
+
+                var thumb = new BitmapImage();
+                thumb.BeginInit();
+                thumb.CacheOption = BitmapCacheOption.OnLoad;
+                thumb.StreamSource = ms;
+                thumb.DecodePixelWidth = 80;
+                thumb.EndInit();
+                thumb.Freeze();
+                state.Thumbnail = thumb;
+            }
+
+            return state;
+        }
+
+        /// <summary>
+        /// Builds one frame of the stamp animation with GDI+: the bitmap drawn at width x height,
+        /// in grey (Rec. 601 luminance) when grayscale is set, and saved as a PNG at path.
+        /// </summary>
+        private void BuildAndSaveStampFrame(Stamp[] states, int stateIndex, System.Drawing.Bitmap bmp, int width, int height, string path, bool isFirst, bool grayscale)
+        {
+            using (var frame = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+            using (var g = Graphics.FromImage(frame))
+            using (var attributes = new ImageAttributes())
+            {
+                if (grayscale)
+                {
+                    attributes.SetColorMatrix(new ColorMatrix(new[]
+                    {
+                        new float[] { 0.299f, 0.299f, 0.299f, 0, 0 },
+                        new float[] { 0.587f, 0.587f, 0.587f, 0, 0 },
+                        new float[] { 0.114f, 0.114f, 0.114f, 0, 0 },
+                        new float[] { 0, 0, 0, 1, 0 },
+                        new float[] { 0, 0, 0, 0, 1 }
+                    }));
+                }
+
+                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                g.DrawImage(bmp, new Rectangle(0, 0, width, height), 0, 0, bmp.Width, bmp.Height, GraphicsUnit.Pixel, attributes);
+
+                frame.Save(path, ImageFormat.Png);
+            }
         }
 
 

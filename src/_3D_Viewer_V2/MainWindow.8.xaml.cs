@@ -4,7 +4,6 @@ using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Syncfusion.Licensing;
 using Syncfusion.Windows.Shared;
 using System;
 using System.ComponentModel;
@@ -823,7 +822,7 @@ namespace _3D_Viewer_V2
             _isCreating = true;
             // The lock stores the plane's depth at the moment the line is created. Later depth
             // changes do not move a line that is already locked.
-            if (_lockCurrentMeasurementToPlane && CurrentPlane != ViewPlane.None)
+            if (_lockCurrentMeasurementToPlane && CurrentPlane != MeasurementPlane.None)
             {
                 _currentPlaneLock = new PlaneLock
                 {

@@ -5,9 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using Center;
-using Commands;
-using TextBoxCommands;
 
 namespace _3D_Viewer_V2
 {
@@ -20,7 +17,9 @@ namespace _3D_Viewer_V2
         private MainWindow.VolumeBuildResult BuildVolumeData(
             LoadConfig cfg,
             System.Threading.CancellationToken token,
-            Action<double, string, string>? reportProgress)
+            Action<double, string, string>? reportProgress,
+            vtkImageData? externalOriginal = null,
+            bool ownOriginalChild = false)
         {
             if (cfg == null) throw new ArgumentNullException(nameof(cfg));
 
@@ -55,6 +54,36 @@ namespace _3D_Viewer_V2
             // Load scale is never allowed below 1%. Every later slice must decode to the same
             // width and height as this first one, or it is replaced.
             double loadScale = Math.Max(0.01, cfg.ResizePercent / 100.0);
+
+            // A caller that holds this stack's unfiltered volume hands it in as externalOriginal.
+            // When it has the slice count and spacing this config gives, the files are not read
+            // again and only the 3D processing runs; with ownOriginalChild the result keeps that
+            // very object as its Base, otherwise a copy.
+            double[]? extSpacing = externalOriginal?.GetSpacing();
+            if (extSpacing != null && externalOriginal!.GetDimensions()[2] == includedSourceIndices.Count
+                && extSpacing[0] == cfg.VoxelX / loadScale && extSpacing[1] == cfg.VoxelY / loadScale && extSpacing[2] == cfg.VoxelZ * skip)
+            {
+                vtkImageData original = externalOriginal;
+                if (!ownOriginalChild)
+                {
+                    original = vtkImageData.New();
+                    original.DeepCopy(externalOriginal);
+                }
+                reportProgress?.Invoke(0.94, "Applying volume processing…", "Applying 3D preprocessing filters.");
+                vtkImageData filtered = Apply3DProcessing(cfg, original);
+                if (cfg.SaveOnLoad)
+                    SaveProcessedXYSeriesToLoadFolder(cfg, filtered, loadScale, skip, token, reportProgress);
+                reportProgress?.Invoke(1.0, "Volume ready", "Volume ready.");
+                return new MainWindow.VolumeBuildResult
+                {
+                    Base = original,
+                    Processed = filtered,
+                    AdjustedVoxelX = extSpacing[0],
+                    AdjustedVoxelY = extSpacing[1],
+                    AdjustedVoxelZ = extSpacing[2]
+                };
+            }
+
             int width, height;
             byte[]? first = DecodeAndScaleToGray8(files[includedSourceIndices[0]], loadScale, out width, out height);
             if (first == null || first.Length == 0 || width <= 0 || height <= 0)
@@ -413,9 +442,9 @@ namespace _3D_Viewer_V2
             layer.NotifySourceChanged();
         }
 
-        private async void BtnRefreshSelectedLayer_Click(object sender, RoutedEventArgs e)
+        private void BtnRefreshSelectedLayer_Click(object sender, RoutedEventArgs e)
         {
-            await RefreshSelectedLayerFromSourceAsync();
+            RefreshLayerFromSource_Click(sender, e);
         }
     }
 }

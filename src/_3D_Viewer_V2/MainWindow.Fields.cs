@@ -1,18 +1,18 @@
 using Kitware.VTK;
 using Newtonsoft.Json;
-using Syncfusion.Windows.Controls.Cursors;
-using Syncfusion.Windows.Input;
-using Syncfusion.Windows.Input.Gestures;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Input;
+using System.Windows.Threading;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using MouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
@@ -168,5 +168,83 @@ namespace _3D_Viewer_V2
         /// Set by Cancel together with cancelling the token sources.
         /// </summary>
         private bool _exportCancelRequested = false;
+
+        private vtkPiecewiseFunction _opacity;
+        private vtkPiecewiseFunction _gradOpacity;
+        private vtkPiecewiseFunction _opacityBase;
+        private vtkPiecewiseFunction volumeScalarOpacity;
+        private vtkColorTransferFunction _color;
+
+        private vtkLight _keyLight;
+        private vtkLight _fillLight;
+        private vtkLight _rimLight;
+        private vtkLight _headlight;
+
+        private vtkActor _scaleBarActor;
+        private vtkFollower _scaleBarLabel;
+
+        private vtkAssembly _xyzAssembly;
+        private vtkImageActor _actorXY;
+        private vtkImageActor _actorXZ;
+        private vtkImageActor _actorYZ;
+        private vtkImageReslice _resliceXY;
+        private vtkImageReslice _resliceXZ;
+        private vtkImageReslice _resliceYZ;
+
+        /// <summary>
+        /// NaN until a crop has been applied.
+        /// </summary>
+        private double _cropXMinWorld = double.NaN;
+        private double _cropXMaxWorld = double.NaN;
+        private double _cropYMinWorld = double.NaN;
+        private double _cropYMaxWorld = double.NaN;
+        private double _cropZMinWorld = double.NaN;
+        private double _cropZMaxWorld = double.NaN;
+
+        private double _rotX = 0.0;
+        private double _rotY = 0.0;
+        private double _rotZ = 0.0;
+        private double[] _volumeCenter;
+        private vtkTransform _baseTransform;
+        private vtkMatrix4x4 _volumeOrientationMatrix;
+
+        private vtkOrientationMarkerWidget _orientationWidget;
+        private vtkAnnotatedCubeActor _cubeActor;
+        private vtkCellPicker _picker;
+        private vtkPolyDataNormals _surfaceNormals;
+
+        private vtkActor _drawPlaneActor;
+        private vtkActor _measurementPlaneActor;
+        private vtkActor _previewMarkerActor;
+        private vtkActor _fastPreviewBoxActor;
+        private vtkPlaneSource _drawPlaneSource;
+        private vtkPlaneSource _measurementPlaneSource;
+        private vtkSphereSource _previewMarkerSource;
+
+        private DispatcherTimer _stampPreviewTimer;
+        private DispatcherTimer _liveDebounceTimer;
+        private DispatcherTimer _resourceTimer;
+        private FileSystemWatcher _liveWatcher;
+        private CancellationTokenSource _liveRenderCts;
+        private CancellationTokenSource _importCts = new CancellationTokenSource();
+        private int _importJobId = 0;
+
+        private List<Stamp> _stampPreviewStamps;
+        private Stamp _stampPreviewSegA;
+        private Stamp _stampPreviewSegB;
+        private double[] _previewOrbitAxis;
+        private double[] _previewOrbitBaseDir;
+        private double[] _previewOrbitBaseFocal;
+        private double[] _previewOrbitBaseUp;
+        private double _previewOrbitAngleSign = 1.0;
+
+        private bool _wlReady = false;
+        private LoadConfig _selectedLayerSnapshot;
+
+        /// <summary>
+        /// Degrees of one full orbit of a rotating stamp segment.
+        /// </summary>
+        private const double StampTotalOrbitAngle = 360.0;
+        private const double StampVideoFps = 25.0;
     }
 }

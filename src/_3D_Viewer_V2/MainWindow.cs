@@ -12,7 +12,6 @@ using Syncfusion.Windows.Shared;
 using Kitware.mummy.Runtime;
 using Kitware.VTK;
 using Newtonsoft.Json;
-using Syncfusion.Windows.Controls.Input;
 using System.Runtime.InteropServices;
 using System.Drawing;
 using Bitmap = System.Drawing.Bitmap;
@@ -28,10 +27,7 @@ using WF = System.Windows.Forms;
 using System.Drawing.Imaging;
 using Emgu.CV;
 using System.Windows.Input;
-using Syncfusion.Windows.Shared.RoutedEvents;
-using Syncfusion.Windows.Tools.Controls;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using Syncfusion.Windows.Tools;
 using WindowState = System.Windows.WindowState;
 
 namespace _3D_Viewer_V2

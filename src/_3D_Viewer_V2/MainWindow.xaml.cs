@@ -2,7 +2,6 @@ using Kitware.VTK;
 using System;
 using System.ComponentModel;
 using System.Data;
-using Syncfusion.Licensing;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
 using System.IO;
@@ -542,6 +541,7 @@ namespace _3D_Viewer_V2
             {
                 Name = Filename,
                 IsVisible = true,
+                Original = _currentBaseVolumeImage,
                 Volume = _volume,
                 Mapper = _volumeMapper,
                 Property = _volumeProperty
@@ -607,9 +607,8 @@ namespace _3D_Viewer_V2
                 if (_exportWindow == null)
                     return;
 
-                // progress 0..1 -> percent
-                double pct = progress * 100.0;
-                _exportWindow.SetProgress(pct);
+                // progress 0..1, the scale SetProgress takes
+                _exportWindow.SetProgress(progress);
 
                 if (!string.IsNullOrEmpty(status))
                     _exportWindow.UpdateStatus(status);
@@ -798,12 +797,12 @@ namespace _3D_Viewer_V2
                 _currentVolumeImage,
                 alphaMin,
                 alphaMax,
-                doBuild: false,
-                detailSliderValue: _surfaceDetail,
-                vx: updn2DXYVoxel.Value.Value,
-                vy: updn2DXYVoxel.Value.Value,
-                vz: updn2DZVoxel.Value.Value,
-                fileLoader: (file, scale) =>
+                enableThresh: false,
+                surfaceDetail01: _surfaceDetail,
+                sp1: updn2DXYVoxel.Value.Value,
+                sp2: updn2DXYVoxel.Value.Value,
+                sp3: updn2DZVoxel.Value.Value,
+                decode: (file, scale) =>
                 {
                     var data = DecodeAndScaleToGray8(file, scale, out int w, out int h);
                     return (data, w, h);
@@ -849,12 +848,12 @@ namespace _3D_Viewer_V2
                 _currentVolumeImage,
                 alphaMin,
                 alphaMax,
-                doBuild:true,
-                detailSliderValue: _surfaceDetail,
-                vx: updn2DXYVoxel.Value.Value,
-                vy: updn2DXYVoxel.Value.Value,
-                vz: updn2DZVoxel.Value.Value,
-                fileLoader: (file, scale) =>
+                enableThresh: true,
+                surfaceDetail01: _surfaceDetail,
+                sp1: updn2DXYVoxel.Value.Value,
+                sp2: updn2DXYVoxel.Value.Value,
+                sp3: updn2DZVoxel.Value.Value,
+                decode: (file, scale) =>
                 {
                     var data = DecodeAndScaleToGray8(file, scale, out int w, out int h);
                     return (data, w, h);
@@ -889,7 +888,7 @@ namespace _3D_Viewer_V2
         {
             if (e.Mesh == null)
                 return;
-            _surfaceActor =(vtkActor)(e.Mesh);
+            EnsureSurfaceActor(e.Mesh);
         }
 
         private void Wiz_PreviewFailed(object sender, Exception ex)
