@@ -736,14 +736,18 @@ namespace _3D_Viewer_V2
                 if (stamps.Count < 2)
                 {
                     System.Windows.MessageBox.Show("Need at least 2 stamps to export frames.");
+                    HideLoadingOverlay();
                     return;
                 }
 
                 string folder = PromptForFramesFolder("Select a folder to save PNG frames");
                 if (string.IsNullOrWhiteSpace(folder))
+                {
+                    HideLoadingOverlay();
                     return;
+                }
 
-                await ExportStampsToFramesAsync(stamps, folder, _exportCts.Token);
+                await SavePngFramesFromStampsAsync(stamps, folder, _exportCts.Token);
 
                 if (_exportCancelRequested || (_exportCts?.IsCancellationRequested ?? false))
                     HideLoadingOverlay("Export cancelled.");

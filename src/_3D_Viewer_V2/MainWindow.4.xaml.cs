@@ -490,7 +490,7 @@ namespace _3D_Viewer_V2
         {
             // Sorting waits until the list loses focus, so items do not move while the user is
             // still editing them.
-            SortStamps();
+            _volumeMetadata.SortStamps();
         }
 
         #endregion

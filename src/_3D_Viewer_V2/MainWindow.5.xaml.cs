@@ -23,25 +23,25 @@ namespace _3D_Viewer_V2
 
             // These are the bounds of the model the sequence was recorded on; every rescaled value
             // below maps from them to newBounds.
-            double[] oldBounds = ((JArray)stampFile.originalModelBounds).ToObject<double[]>();
+            double[] oldBounds = ((JArray)stampFile.modelBounds).ToObject<double[]>();
 
             List<Stamp> stamps = new List<Stamp>();
 
             foreach (var stamp in (IEnumerable<dynamic>)stampFile.stamps)
             {
-                // The stored "duration" value becomes Timestamp, and the view-up vector is kept
+                // The stored "timestamp" value becomes Timestamp, and the view-up vector is kept
                 // unscaled because it is a direction, not a position. A rotation axis name is
                 // matched without regard to case.
                 stamps.Add(new Stamp
                 {
-                    Label = (string)stamp.Label,
-                    Timestamp = (double)stamp.duration,
+                    Label = (string)stamp.label,
+                    Timestamp = (double)stamp.timestamp,
                     RotationAxis = (StampRotationAxis)Enum.Parse(typeof(StampRotationAxis), (string)stamp.rotationAxis, true),
                     RotationDegrees = (double)stamp.rotationDegrees,
-                    CameraPosition = DenormalizeVec(((JArray)stamp.cameraPosition).ToObject<double[]>(), oldBounds, newBounds),
-                    CameraFocalPoint = DenormalizeVec(((JArray)stamp.cameraFocal).ToObject<double[]>(), oldBounds, newBounds),
-                    CameraViewUp = ((JArray)stamp.cameraUp).ToObject<double[]>(),
-                    ViewAngle = (double)stamp.viewAngle,
+                    CameraPosition = DenormalizeVec(((JArray)stamp.camera.position).ToObject<double[]>(), oldBounds, newBounds),
+                    CameraFocalPoint = DenormalizeVec(((JArray)stamp.camera.focalPoint).ToObject<double[]>(), oldBounds, newBounds),
+                    CameraViewUp = ((JArray)stamp.camera.viewUp).ToObject<double[]>(),
+                    ViewAngle = (double)stamp.camera.viewAngle,
                     CropX1 = DenormalizeValue((double)stamp.crop.x1, oldBounds[0], oldBounds[1], newBounds[0], newBounds[1]),
                     CropX2 = DenormalizeValue((double)stamp.crop.x2, oldBounds[0], oldBounds[1], newBounds[0], newBounds[1]),
                     CropY1 = DenormalizeValue((double)stamp.crop.y1, oldBounds[2], oldBounds[3], newBounds[2], newBounds[3]),

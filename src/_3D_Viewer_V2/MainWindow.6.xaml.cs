@@ -350,6 +350,7 @@ namespace _3D_Viewer_V2
                 if (stamps.Count < 2)
                 {
                     System.Windows.MessageBox.Show("Need at least 2 stamps to create a video.");
+                    HideLoadingOverlay();
                     return;
                 }
 
@@ -361,12 +362,15 @@ namespace _3D_Viewer_V2
                 };
 
                 if (dlg.ShowDialog() != true)
+                {
+                    HideLoadingOverlay();
                     return;
+                }
 
                 string outputPath = dlg.FileName;
 
                 // This is now the only export function used
-                await ExportStampsToMp4Async(stamps, outputPath, _exportCts.Token);
+                await SaveVideoFromStampsAsync(stamps, outputPath, _exportCts.Token);
 
                 // Cancellation can arrive as a flag or a token without an exception, so both are
                 // checked before the success message is shown.
@@ -1102,7 +1106,7 @@ namespace _3D_Viewer_V2
         }
         private void lstStamps_LostFocus(object sender, System.Windows.RoutedEventArgs e)
         {
-            SortStamps();
+            _volumeMetadata.SortStamps();
         }
         private void Iren_MouseMoveEvt(vtkObject sender, vtkObjectEventArgs e)
         {
