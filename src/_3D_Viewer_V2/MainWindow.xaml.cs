@@ -811,6 +811,8 @@ namespace _3D_Viewer_V2
             // Removing before adding keeps the handler from being attached twice.
             wiz.Closing -= Wiz_Closing;
             wiz.Closing += Wiz_Closing;
+            wiz.PreviewCompleted += Wiz_PreviewCompleted;
+            wiz.PreviewFailed += Wiz_PreviewFailed;
             wiz.Owner = this;
             var ok = wiz.ShowDialog();
             if (ok == true)
@@ -862,6 +864,15 @@ namespace _3D_Viewer_V2
             wiz.Owner = this;
             wiz.BuildCompleted += Wiz_BuildCompleted;
             wiz.BuildFailed += Wiz_BuildFailed;
+            wiz.PreviewCompleted += Wiz_PreviewCompleted;
+            wiz.PreviewFailed += Wiz_PreviewFailed;
+            // The wizard builds once it is shown; a failure has already reached Wiz_BuildFailed
+            // when BuildAsync rethrows it.
+            wiz.Loaded += async (_, __) =>
+            {
+                try { await wiz.BuildAsync(); }
+                catch (Exception) { }
+            };
             wiz.ShowDialog();            
         }
         private void Wiz_BuildCompleted(object sender, StlExportWizardWindow.BuildCompletedEventArgs e)
@@ -908,7 +919,8 @@ namespace _3D_Viewer_V2
             {
                 vtkActor tempActor = new vtkActor();
                 tempActor = win.GetFirstActorOrNull();
-                if (tempActor != null)
+                // The actor the wizard creates when it loads gets a mapper only with a built mesh.
+                if (tempActor != null && tempActor.GetMapper() != null)
                 {
                     _surfaceActor = tempActor;
                 }
