@@ -523,6 +523,9 @@ namespace _3D_Viewer_V2
             _volume.SetProperty(prop);
             _renderer.AddVolume(_volume);
 
+            // The measurement plane joins the new scene with the volume it is drawn against.
+            CreateMeasurementPlaneActor();
+
             // Lights
             SetupLightsForCurrentPreset();
 

@@ -143,6 +143,7 @@ namespace _3D_Viewer_V2
             // An all-zero P1 is taken to mean "no point placed yet". The first click sets both
             // ends to the same point, which gives a zero-length line whose actor and label stay
             // hidden. The second click sets P2 and ends drawing.
+            Measurement measurement = _activeMeasurement;
             bool isFirstClick =
                 _activeMeasurement.P1[0] == 0 &&
                 _activeMeasurement.P1[1] == 0 &&
@@ -164,7 +165,7 @@ namespace _3D_Viewer_V2
                 AbortDrawing();
             }
 
-            CreateOrUpdateLine(_activeMeasurement);
+            CreateOrUpdateLine(measurement);
             RenderWindow.RenderWindow.Render();
         }
 
