@@ -79,6 +79,7 @@ namespace Kitware.VTK
         public void SetScalarTypeToUnsignedChar() => _scalarType = VTK_UNSIGNED_CHAR;
         public void SetNumberOfScalarComponents(int n) => _components = n;
         public int GetNumberOfScalarComponents() => _components;
+        internal int ScalarType => _scalarType;
 
         public int GetScalarSize()
         {
@@ -243,6 +244,7 @@ namespace Kitware.VTK
 
         public void InsertCellPoint(long id) => _cells[_cells.Count - 1].Add(id);
         public long GetNumberOfCells() => _cells.Count;
+        internal IEnumerable<List<long>> Cells => _cells;
     }
 
     public class vtkPointSet : vtkDataSet
@@ -256,6 +258,7 @@ namespace Kitware.VTK
         }
 
         public override long GetNumberOfPoints() => _points == null ? 0 : _points.GetNumberOfPoints();
+        internal vtkPoints Points => _points;
 
         public override double[] GetBounds()
         {
@@ -302,6 +305,7 @@ namespace Kitware.VTK
         }
 
         public long GetNumberOfPolys() => _polys == null ? 0 : _polys.GetNumberOfCells();
+        internal vtkCellArray Polys => _polys;
         public long GetNumberOfLines() => _lines == null ? 0 : _lines.GetNumberOfCells();
         public override long GetNumberOfCells() => GetNumberOfPolys() + GetNumberOfLines();
 

@@ -1,6 +1,6 @@
 // Stand-in for ActiViz .NET's RenderWindowControl (Windows build only): a WinForms control holding
-// a VTK render window, which it keeps at its own size and hands its mouse events to; nothing is
-// drawn.
+// a VTK render window with one renderer from the start, which it keeps at its own size and hands its
+// mouse events to; nothing is drawn.
 using System.Windows.Forms;
 
 namespace Kitware.VTK
@@ -8,6 +8,11 @@ namespace Kitware.VTK
     public class RenderWindowControl : UserControl
     {
         public vtkRenderWindow RenderWindow { get; } = vtkRenderWindow.New();
+
+        public RenderWindowControl()
+        {
+            RenderWindow.AddRenderer(vtkRenderer.New());
+        }
 
         public double ActualWidth => Width;
         public double ActualHeight => Height;

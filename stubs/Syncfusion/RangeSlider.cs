@@ -32,6 +32,7 @@ namespace Syncfusion.Windows.Controls.Input
 
         private readonly Slider _start = new Slider();
         private readonly Slider _end = new Slider();
+        private bool _syncing;
 
         public SfRangeSlider()
         {
@@ -40,8 +41,10 @@ namespace Syncfusion.Windows.Controls.Input
             panel.Children.Add(_end);
             Content = panel;
             SyncSliders();
-            _start.ValueChanged += (s, e) => RangeStart = Math.Min(e.NewValue, RangeEnd);
-            _end.ValueChanged += (s, e) => RangeEnd = Math.Max(e.NewValue, RangeStart);
+            // Only a thumb moved by the user is kept from passing the other one; a range set from
+            // code is kept as set.
+            _start.ValueChanged += (s, e) => { if (!_syncing) RangeStart = Math.Min(e.NewValue, RangeEnd); };
+            _end.ValueChanged += (s, e) => { if (!_syncing) RangeEnd = Math.Max(e.NewValue, RangeStart); };
         }
 
         public double Minimum
@@ -95,8 +98,10 @@ namespace Syncfusion.Windows.Controls.Input
                 slider.Minimum = Minimum;
                 slider.Maximum = Maximum;
             }
+            _syncing = true;
             _start.Value = RangeStart;
             _end.Value = RangeEnd;
+            _syncing = false;
         }
     }
 }
