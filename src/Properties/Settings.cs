@@ -290,7 +290,7 @@ namespace _3D_Viewer_V2.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("0")]
+        [DefaultSettingValue("1")]
         public int BackColourIndex
         {
             get => (int)this[nameof(BackColourIndex)];
@@ -298,7 +298,7 @@ namespace _3D_Viewer_V2.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("0")]
+        [DefaultSettingValue("3")]
         public int QualityMoving
         {
             get => (int)this[nameof(QualityMoving)];
@@ -306,7 +306,7 @@ namespace _3D_Viewer_V2.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("0")]
+        [DefaultSettingValue("3")]
         public int QualityStill
         {
             get => (int)this[nameof(QualityStill)];

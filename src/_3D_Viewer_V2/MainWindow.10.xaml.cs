@@ -189,6 +189,9 @@ namespace _3D_Viewer_V2
             VolumeBuildResult build = null;
             try
             {
+                // The layer's volume was built from its old config, which tells BuildVolumeData
+                // whether that volume holds the slices the new config picks.
+                var heldCfg = layer.Config;
                 // Apply the new config to the layer (so rebuild uses it)
                 layer.Config = newCfg;
 
@@ -259,7 +262,8 @@ namespace _3D_Viewer_V2
                             Dispatcher.Invoke(() => UpdateLoadingOverlay(pct, phase, msg));
                         },
                         externalOriginal: bgOnly,
-                        ownOriginalChild: true);
+                        ownOriginalChild: true,
+                        externalConfig: heldCfg);
                 });
 
                 if (token.IsCancellationRequested || localJobId != _importJobId) return;

@@ -431,7 +431,8 @@ namespace _3D_Viewer_V2
             // act on the window's current first renderer.
             _renderer = RenderWindow.RenderWindow.GetRenderers().GetFirstRenderer();
             _lastFolder = Path.GetDirectoryName(currentLoadedPath);
-            _lastLoadConfig = CaptureLoadConfig(currentLoadedPath);
+            // The test volume can be built before any stack is opened, with no path to capture.
+            _lastLoadConfig = string.IsNullOrWhiteSpace(currentLoadedPath) ? null : CaptureLoadConfig(currentLoadedPath);
             _lastRenderedFileCount = GetSortedImageFilesSafe(_lastFolder).Length;
             // ClearScene runs before the new mapper and volume are created, so the previous volume
             // is removed before the replacement is added.

@@ -62,12 +62,7 @@ namespace _3D_Viewer_V2
             _measurementPlaneActor.GetProperty().SetColor(0.8, 0.8, 1.0);
             _measurementPlaneActor.GetProperty().SetOpacity(0.15);
 
-            _measurementPlaneSource = vtkPlaneSource.New();
-            var m_mapper = vtkPolyDataMapper.New();
-            m_mapper.SetInputConnection(_measurementPlaneSource.GetOutputPort());
-
-            _measurementPlaneActor = vtkActor.New();
-            _measurementPlaneActor.SetMapper(m_mapper);
+            _measurementPlaneSource = planeSource;
             _renderer.AddActor(_measurementPlaneActor);
         }
 

@@ -19,7 +19,8 @@ namespace _3D_Viewer_V2
             System.Threading.CancellationToken token,
             Action<double, string, string>? reportProgress,
             vtkImageData? externalOriginal = null,
-            bool ownOriginalChild = false)
+            bool ownOriginalChild = false,
+            LoadConfig externalConfig = null)
         {
             if (cfg == null) throw new ArgumentNullException(nameof(cfg));
 
@@ -55,12 +56,15 @@ namespace _3D_Viewer_V2
             // width and height as this first one, or it is replaced.
             double loadScale = Math.Max(0.01, cfg.ResizePercent / 100.0);
 
-            // A caller that holds this stack's unfiltered volume hands it in as externalOriginal.
-            // When it has the slice count and spacing this config gives, the files are not read
-            // again and only the 3D processing runs; with ownOriginalChild the result keeps that
-            // very object as its Base, otherwise a copy.
+            // A caller that holds this stack's unfiltered volume hands it in as externalOriginal,
+            // with the config it was built from as externalConfig. When that config picks the same
+            // slices (range, skip and scale) and the volume has the slice count and spacing this
+            // config gives, the files are not read again and only the 3D processing runs; with
+            // ownOriginalChild the result keeps that very object as its Base, otherwise a copy.
             double[]? extSpacing = externalOriginal?.GetSpacing();
-            if (extSpacing != null && externalOriginal!.GetDimensions()[2] == includedSourceIndices.Count
+            if (extSpacing != null && externalConfig != null && externalConfig.MinSlice == cfg.MinSlice && externalConfig.MaxSlice == cfg.MaxSlice
+                && externalConfig.SkipInterval == cfg.SkipInterval && externalConfig.ResizePercent == cfg.ResizePercent
+                && externalOriginal!.GetDimensions()[2] == includedSourceIndices.Count
                 && extSpacing[0] == cfg.VoxelX / loadScale && extSpacing[1] == cfg.VoxelY / loadScale && extSpacing[2] == cfg.VoxelZ * skip)
             {
                 vtkImageData original = externalOriginal;

@@ -213,6 +213,8 @@ namespace _3D_Viewer_V2
                 _volume = null;
             }
 
+            // The scale bar is forgotten with its actors, so the next load creates it again.
+            RemoveScaleBar();
             _renderer.RemoveAllViewProps();
             RenderWindow.RenderWindow.Render();
         }
@@ -761,6 +763,10 @@ namespace _3D_Viewer_V2
                 prop.SetSpecularPower(25.0);
                 prop.SetColor(0.95, 0.95, 0.95); // light gray stone-like
             }
+            // An actor taken over from the STL wizard brings its own mapper, or none when it got
+            // no mesh, so the mesh goes to the mapper of the actor on screen.
+            _surfaceMapper = (vtkPolyDataMapper)_surfaceActor.GetMapper() ?? vtkPolyDataMapper.New();
+            _surfaceActor.SetMapper(_surfaceMapper);
 
             // SetInput is the ActiViz VTK 5 style API; the mapper updates at once so the mesh is
             // ready before rendering.
@@ -866,9 +872,10 @@ namespace _3D_Viewer_V2
             wiz.BuildFailed += Wiz_BuildFailed;
             wiz.PreviewCompleted += Wiz_PreviewCompleted;
             wiz.PreviewFailed += Wiz_PreviewFailed;
-            // The wizard builds once it is shown; a failure has already reached Wiz_BuildFailed
-            // when BuildAsync rethrows it.
-            wiz.Loaded += async (_, __) =>
+            // The wizard builds once its content is up, so the guided tab has applied its profile
+            // (Loaded reaches the window before its children); a failure has already reached
+            // Wiz_BuildFailed when BuildAsync rethrows it.
+            wiz.ContentRendered += async (_, __) =>
             {
                 try { await wiz.BuildAsync(); }
                 catch (Exception) { }
@@ -880,6 +887,8 @@ namespace _3D_Viewer_V2
             IsEnabled = true;
             if(e.Actor!=null)
             {
+                if (_surfaceActor != null)
+                    _renderer.RemoveActor(_surfaceActor);
                 _surfaceActor = e.Actor;
             }
             var win = (StlExportWizardWindow)sender;
@@ -923,9 +932,9 @@ namespace _3D_Viewer_V2
                 if (tempActor != null && tempActor.GetMapper() != null)
                 {
                     _surfaceActor = tempActor;
+                    rbModeSurface.IsChecked = true;
                 }
             }
-            rbModeSurface.IsChecked = true;
             if (_renderer != null)
                 ApplyRenderMode();
         }
