@@ -446,10 +446,15 @@ namespace _3D_Viewer_V2
 
         private void BtnFollowForward_Click(object sender, RoutedEventArgs e) => FollowSelectedComponentsInZ(+1);
         private void BtnFollowBackward_Click(object sender, RoutedEventArgs e) => FollowSelectedComponentsInZ(-1);
-        private void BtnFollowBoth_Click(object sender, RoutedEventArgs e)
+        private async void BtnFollowBoth_Click(object sender, RoutedEventArgs e)
         {
-            FollowSelectedComponentsInZ(+1);
-            FollowSelectedComponentsInZ(-1);
+            // The -1 pass starts once the +1 pass has ended, unless a job started meanwhile has
+            // replaced _cts and so cancelled this one. WhenAny waits without rethrowing a
+            // cancelled pass.
+            Task forward = FollowSelectedComponentsInZ(+1);
+            var cts = _cts;
+            await Task.WhenAny(forward);
+            if (_cts == cts) FollowSelectedComponentsInZ(-1);
         }
         private void BtnSeedGrowForward_Click(object sender, RoutedEventArgs e) => RunSeededStructureGrow(+1);
         private void BtnSeedGrowBackward_Click(object sender, RoutedEventArgs e) => RunSeededStructureGrow(-1);
@@ -623,21 +628,21 @@ namespace _3D_Viewer_V2
         /// It only applies a component if it has overlap with the previous tracked component
         /// (optional gating). This prevents accidentally jumping to the next structure.
         /// </summary>
-        private void FollowSelectedComponentsInZ(int direction)
+        private Task FollowSelectedComponentsInZ(int direction)
         {
-            if (_source == null || _labels == null || SelectedLabel == null) return;
+            if (_source == null || _labels == null || SelectedLabel == null) return Task.CompletedTask;
 
             if (_selectedComponents.Count == 0)
             {
                 MessageBox.Show("Select one or more components first (from the component list).");
-                return;
+                return Task.CompletedTask;
             }
 
             // Ensure seed slice has CC stats
             if (_mask == null || _ccLabels == null || _ccStats == null)
                 RecomputeMaskForCurrentSlice();
 
-            if (_ccLabels == null) return;
+            if (_ccLabels == null) return Task.CompletedTask;
 
             int startZ = CurrentSlice;
             byte labelId = SelectedLabel.Id;
@@ -652,7 +657,7 @@ namespace _3D_Viewer_V2
             Progress = 0;
             ProgressText = direction > 0 ? "Following components forward..." : "Following components backward...";
 
-            Task.Run(() =>
+            return Task.Run(() =>
             {
                 try
                 {
@@ -1918,8 +1923,9 @@ namespace _3D_Viewer_V2
                 Keyframes.Remove(k);
             }
 
-            // Clear selection because it refers to CC ids from the *current* slice/mask
-            _selectedComponents.Clear();
+            // Clear selection because it refers to CC ids from the *current* slice/mask; the list
+            // and the preview follow, as with Clear Selection.
+            BtnClearComponentSelection_Click(this, null);
         }
         private void BtnRemoveSelectedComponents_Click(object sender, RoutedEventArgs e)
         {
@@ -1999,7 +2005,7 @@ namespace _3D_Viewer_V2
             InterpolateBetween(a, b);
         }
 
-        private void BtnInterpolateAll_Click(object sender, RoutedEventArgs e)
+        private async void BtnInterpolateAll_Click(object sender, RoutedEventArgs e)
         {
             if (_labels == null) return;
 
@@ -2007,29 +2013,34 @@ namespace _3D_Viewer_V2
             var groups = Keyframes.GroupBy(k => k.LabelId).ToList();
             if (groups.Count == 0) return;
 
-            // Each pair of neighbouring keyframes per label is interpolated in turn. Each call
-            // cancels the previous task through _cts, so with more than one gap only the last one
-            // is sure to finish.
+            // Each pair of neighbouring keyframes per label is interpolated in turn, each to its end
+            // before the next starts. A job started meanwhile replaces _cts, which cancels the
+            // rest. WhenAny waits without rethrowing a cancelled pass.
             foreach (var g in groups)
             {
                 var ks = g.OrderBy(k => k.Slice).ToList();
                 for (int i = 0; i < ks.Count - 1; i++)
-                    InterpolateBetween(ks[i], ks[i + 1]);
+                {
+                    Task pass = InterpolateBetween(ks[i], ks[i + 1]);
+                    var cts = _cts;
+                    await Task.WhenAny(pass);
+                    if (_cts != cts) return;
+                }
             }
         }
 
         // ----------------------------
         // Signed Distance Transform interpolation
         // ----------------------------
-        private void InterpolateBetween(Keyframe a, Keyframe b)
+        private Task InterpolateBetween(Keyframe a, Keyframe b)
         {
-            if (_labels == null) return;
+            if (_labels == null) return Task.CompletedTask;
 
-            if (a.LabelId != b.LabelId) return; // keep it simple: same label only
+            if (a.LabelId != b.LabelId) return Task.CompletedTask; // keep it simple: same label only
 
             int z0 = Math.Min(a.Slice, b.Slice);
             int z1 = Math.Max(a.Slice, b.Slice);
-            if (z1 - z0 < 2) return;
+            if (z1 - z0 < 2) return Task.CompletedTask;
 
             // Ensure A-before-B
             Keyframe A = a.Slice <= b.Slice ? a : b;
@@ -2040,7 +2051,7 @@ namespace _3D_Viewer_V2
             Progress = 0;
             ProgressText = $"Interpolating label {A.LabelId} from slice {A.Slice} → {B.Slice} ...";
 
-            Task.Run(() =>
+            return Task.Run(() =>
             {
                 try
                 {

@@ -128,16 +128,11 @@ namespace _3D_Viewer_V2
                     Emgu.CV.CvEnum.FloodFillType.FixedRange);
             }
 
-            var outside = new Emgu.CV.Mat();
-            // After the fill, inv is 255 only at holes, so its inverse's complement ORed in closes
-            // them.
-            Emgu.CV.CvInvoke.BitwiseNot(inv, outside);
-
+            // After the fill, inv is 255 only at holes, so ORing it in closes them.
             var filled = new Emgu.CV.Mat();
-            Emgu.CV.CvInvoke.BitwiseOr(bin255, outside, filled);
+            Emgu.CV.CvInvoke.BitwiseOr(bin255, inv, filled);
 
             inv.Dispose();
-            outside.Dispose();
             return filled;
         }
 

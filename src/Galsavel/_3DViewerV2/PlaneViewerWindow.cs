@@ -472,6 +472,9 @@ namespace Galsavel._3DViewerV2
 
             if (e.Cancelled)
             {
+                // _append keeps the slices decoded before the cancel, so the next Update must
+                // rebuild rather than append them again.
+                _settings = null;
                 SetStatus("Cancelled.", 0, "");
                 return;
             }
