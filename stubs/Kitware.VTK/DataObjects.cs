@@ -79,7 +79,6 @@ namespace Kitware.VTK
         public void SetScalarTypeToUnsignedChar() => _scalarType = VTK_UNSIGNED_CHAR;
         public void SetNumberOfScalarComponents(int n) => _components = n;
         public int GetNumberOfScalarComponents() => _components;
-        internal int ScalarType => _scalarType;
 
         public int GetScalarSize()
         {
@@ -119,13 +118,13 @@ namespace Kitware.VTK
             return System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(_scalars, (int)(PointIndex(x, y, z) * _components * GetScalarSize()));
         }
 
-        private long PointIndex(int x, int y, int z)
+        internal long PointIndex(int x, int y, int z)
         {
             int[] d = GetDimensions();
             return ((long)(z - _extent[4]) * d[1] + (y - _extent[2])) * d[0] + (x - _extent[0]);
         }
 
-        private double GetValue(long i)
+        internal double GetValue(long i)
         {
             switch (_scalarType)
             {
@@ -137,6 +136,25 @@ namespace Kitware.VTK
                 case 11: return BitConverter.ToDouble(_scalars, (int)(i * 8));
                 case 2: return (sbyte)_scalars[i];
                 default: return _scalars[i];
+            }
+        }
+
+        // Stores v as scalar i in this image's type, rounded for whole-number types and clamped to
+        // the type's range.
+        internal void SetValue(long i, double v)
+        {
+            var at = new Span<byte>(_scalars, (int)(i * GetScalarSize()), GetScalarSize());
+            if (_scalarType != 10 && _scalarType != 11) v = Math.Round(v);
+            switch (_scalarType)
+            {
+                case 4: BitConverter.TryWriteBytes(at, (short)Math.Clamp(v, short.MinValue, short.MaxValue)); break;
+                case VTK_UNSIGNED_SHORT: BitConverter.TryWriteBytes(at, (ushort)Math.Clamp(v, 0, ushort.MaxValue)); break;
+                case 6: BitConverter.TryWriteBytes(at, (int)Math.Clamp(v, int.MinValue, int.MaxValue)); break;
+                case 7: BitConverter.TryWriteBytes(at, (uint)Math.Clamp(v, 0, uint.MaxValue)); break;
+                case 10: BitConverter.TryWriteBytes(at, (float)Math.Clamp(v, float.MinValue, float.MaxValue)); break;
+                case 11: BitConverter.TryWriteBytes(at, v); break;
+                case 2: at[0] = (byte)(sbyte)Math.Clamp(v, sbyte.MinValue, sbyte.MaxValue); break;
+                default: at[0] = (byte)Math.Clamp(v, 0, byte.MaxValue); break;
             }
         }
 

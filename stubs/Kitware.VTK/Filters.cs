@@ -1,6 +1,7 @@
-// Stand-in for VTK (ActiViz .NET, VTK 5 API): filters and sources. They keep their settings; a
-// filter hands its input on unchanged where input and output are the same kind of data, else its
-// output stays empty.
+// Stand-in for VTK (ActiViz .NET, VTK 5 API): filters and sources. They keep their settings.
+// vtkImageShiftScale, vtkExtractVOI and vtkImageAppend compute their output; any other filter hands
+// its input on unchanged where input and output are the same kind of data, else its output stays
+// empty.
 using System;
 
 namespace Kitware.VTK
@@ -19,6 +20,20 @@ namespace Kitware.VTK
         public void SetOutputScalarTypeToUnsignedChar() => _outputScalarType = vtkImageData.VTK_UNSIGNED_CHAR;
         public void SetOutputScalarTypeToUnsignedShort() => _outputScalarType = vtkImageData.VTK_UNSIGNED_SHORT;
         public void ClampOverflowOn() => _clampOverflow = 1;
+
+        // Each input value v becomes (v + shift) * scale, stored as the output scalar type that was
+        // set, else as the input's, and clamped to that type's range.
+        protected override void RequestData()
+        {
+            vtkImageData output = GetOutput();
+            vtkImageData input = GetInputData(0) as vtkImageData;
+            if (input == null) return;
+            output.ShallowCopy(input);
+            if (_outputScalarType >= 0) output.SetScalarType(_outputScalarType);
+            output.AllocateScalars();
+            long n = input.GetNumberOfPoints() * input.GetNumberOfScalarComponents();
+            for (long i = 0; i < n; i++) output.SetValue(i, (input.GetValue(i) + _shift) * _scale);
+        }
     }
 
     public class vtkImageCast : vtkImageAlgorithm
@@ -162,6 +177,30 @@ namespace Kitware.VTK
         public static vtkExtractVOI New() => new vtkExtractVOI();
 
         public void SetVOI(int x0, int x1, int y0, int y1, int z0, int z1) => _voi = new[] { x0, x1, y0, y1, z0, z1 };
+
+        // The part of the input inside the VOI, clamped to the input's extent; that part is the
+        // output's extent.
+        protected override void RequestData()
+        {
+            vtkImageData output = GetOutput();
+            vtkImageData input = GetInputData(0) as vtkImageData;
+            if (input == null) return;
+            int[] ext = input.GetExtent();
+            for (int k = 0; k < 6; k += 2)
+            {
+                ext[k] = Math.Max(ext[k], _voi[k]);
+                ext[k + 1] = Math.Min(ext[k + 1], _voi[k + 1]);
+            }
+            output.ShallowCopy(input);
+            output.SetExtent(ext);
+            output.AllocateScalars();
+            if (output.GetNumberOfPoints() == 0) return;
+            int voxel = input.GetScalarSize() * input.GetNumberOfScalarComponents();
+            int row = (ext[1] - ext[0] + 1) * voxel, at = 0;
+            for (int z = ext[4]; z <= ext[5]; z++)
+                for (int y = ext[2]; y <= ext[3]; y++, at += row)
+                    Buffer.BlockCopy(input.Scalars, (int)input.PointIndex(ext[0], y, z) * voxel, output.Scalars, at, row);
+        }
     }
 
     public class vtkImageAppend : vtkImageAlgorithm
