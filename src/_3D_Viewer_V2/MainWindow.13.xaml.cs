@@ -440,9 +440,11 @@ namespace _3D_Viewer_V2
                 }
 
                 await UpdateVolumeFromNewSlicesAsync(cfg, files);
-                // The count is recorded only after the incremental update succeeds; if it throws,
-                // the same files are tried again next time.
+                // The count and the config the append used (with the followed slice limit) are
+                // recorded only after the incremental update succeeds; if it throws, the same
+                // files are tried again next time.
                 _lastRenderedFileCount = fileCount;
+                _lastLoadConfig = cfg;
 
                 ApplyRenderMode();
                 ApplyCroppingFromSliders();

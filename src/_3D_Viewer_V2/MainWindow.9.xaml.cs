@@ -303,7 +303,10 @@ namespace _3D_Viewer_V2
         {
             // Regenerate the iso surface using the currently-selected threshold
             if (_renderMode == RenderMode.SurfaceIso)
-                ApplyRenderMode();
+            {
+                _cachedOuterSurface = null;
+                PreviewStlMesh();
+            }
         }
 
 
@@ -600,9 +603,12 @@ namespace _3D_Viewer_V2
 
                     // Call your existing TIFF/folder loader.
                     // It will apply your UI settings (skip/crop/flip/colour/etc).
+                    // As Refresh render does, the slice range is first set for the folder's
+                    // files as they are now.
                     Dispatcher.Invoke(() =>
                     {
                         token.ThrowIfCancellationRequested();
+                        LoadFiles(seedFile);
                         LoadAndRenderTiffStack(seedFile);
                     });
 

@@ -215,6 +215,9 @@ namespace _3D_Viewer_V2
 
             // The scale bar is forgotten with its actors, so the next load creates it again.
             RemoveScaleBar();
+            // The cached surface belongs to the volume being replaced: the next build or save
+            // makes it from the new one.
+            _cachedOuterSurface = null;
             _renderer.RemoveAllViewProps();
             RenderWindow.RenderWindow.Render();
         }
