@@ -481,6 +481,8 @@ namespace Galsavel._3DViewerV2
 
             if (e.Error != null)
             {
+                // As after a cancel, _append keeps the slices decoded before the error.
+                _settings = null;
                 SetStatus("Error: " + e.Error.Message, 0, "");
                 return;
             }
@@ -663,7 +665,9 @@ namespace Galsavel._3DViewerV2
             _append = vtkImageAppend.New();
             // Axis 2 is Z, so each decoded slice becomes one Z layer of the volume.
             _append.SetAppendAxis(2);
-            // Mark old _baseVolume for disposal when new one is ready
+            // Mark old _baseVolume for disposal when new one is ready; a volume still pending from
+            // a load that was cancelled or failed is released first.
+            _oldVolumePendingDispose?.Dispose();
             _oldVolumePendingDispose = _baseVolume;
             _baseVolume = null;
 
