@@ -25,7 +25,7 @@ namespace _3D_Viewer_V2
         /// Orders strings so that embedded numbers compare by value, giving "slice2" before
         /// "slice10" where ordinal ordering would give "slice10" before "slice2".
         /// </summary>
-        private sealed class NaturalStringComparer : IComparer<string>
+        internal sealed class NaturalStringComparer : IComparer<string>
         {
             public int Compare(string a, string b)
             {
@@ -788,7 +788,8 @@ namespace _3D_Viewer_V2
                 _allFiles.Clear();
                 _allFiles.AddRange(
                     patterns.SelectMany(ext => Directory.GetFiles(folder, ext))
-                            .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
+                            .Distinct(StringComparer.OrdinalIgnoreCase)
+                            .OrderBy(f => f, new NaturalStringComparer())
                 );
 
                 BuildLogicalListFromSettings();
@@ -833,9 +834,10 @@ namespace _3D_Viewer_V2
                 int maxIndex = maxSlice - 1;
 
                 if (minIndex < 0) minIndex = 0;
+                // A minimum beyond the file count (a setting kept from a larger folder) is held to
+                // the last file, so the list holds that one slice and every index stays in range.
+                if (minIndex >= _allFiles.Count) minIndex = _allFiles.Count - 1;
                 if (maxIndex >= _allFiles.Count) maxIndex = _allFiles.Count - 1;
-                // A minimum beyond the file count leaves minIndex past the end. In that case raw
-                // is out of range for _allFiles even though _logical holds one entry.
                 if (maxIndex < minIndex) maxIndex = minIndex;
 
                 // Skip is counted from minIndex. For example, min 3, max 10, skip 3 gives raw
@@ -902,6 +904,10 @@ namespace _3D_Viewer_V2
 
                 _pendingLogicalIndex = logicalIdx;
                 UpdateLabel(logicalIdx);
+                // A change made with the keyboard has no drag or mouse-up to follow, so it is
+                // rendered here; mouse changes are still rendered when the button comes up.
+                if (!_dragging && Mouse.LeftButton != MouseButtonState.Pressed)
+                    RenderLogicalIndexAsync(logicalIdx);
             }
 
             private void UpdateLabel(int logicalIndex)

@@ -157,18 +157,31 @@ namespace _3D_Viewer_V2
                         // Sharpen (simple option: subtract Laplacian)
                         if (doSharpen)
                         {
+                            // The Laplacian and the subtraction run on floats (vtkImageCast's
+                            // default output), since on 8-bit data they would wrap around.
+                            var toFloat = vtkImageCast.New();
+                            toFloat.SetInput(current);
+                            toFloat.Update();
+                            current = toFloat.GetOutput();
+
                             var lap = vtkImageLaplacian.New();
                             lap.SetInput(current);
                             lap.Update();
 
                             var sub = vtkImageMathematics.New();
                             // Output = image minus its Laplacian, which raises edge contrast. The
-                            // result may leave 0..255, so the cast before export is still needed.
+                            // result may leave 0..255, so it is clamped back into 8 bits.
                             sub.SetOperationToSubtract();
                             sub.SetInput1(current);
                             sub.SetInput2(lap.GetOutput());
                             sub.Update();
-                            current = sub.GetOutput();
+
+                            var clamp = vtkImageShiftScale.New();
+                            clamp.SetInput(sub.GetOutput());
+                            clamp.SetOutputScalarTypeToUnsignedChar();
+                            clamp.ClampOverflowOn();
+                            clamp.Update();
+                            current = clamp.GetOutput();
                         }
 
                         // Invert
@@ -222,9 +235,10 @@ namespace _3D_Viewer_V2
                         // Export Gray8
                         var export = vtkImageExport.New();
                         export.SetInput(current);
-                        // ImageLowerLeftOff writes rows top-down, which matches WPF row order, so
-                        // the bitmap is not flipped.
-                        export.ImageLowerLeftOff();
+                        // The rows were imported in the file's top-down order, so ImageLowerLeftOn
+                        // writes them as stored, which is WPF row order; turning it off would flip
+                        // the bitmap vertically.
+                        export.ImageLowerLeftOn();
                         export.Update();
 
                         int outW = w;

@@ -104,6 +104,7 @@ namespace _3D_Viewer_V2
 
             var files = extensions
                 .SelectMany(ext => Directory.GetFiles(folder, ext, SearchOption.TopDirectoryOnly))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(f => f, new NaturalStringComparer())
                 .ToArray();
 

@@ -209,8 +209,10 @@ namespace _3D_Viewer_V2
                 // Collect supported image types
                 string[] exts = new[] { "*.tif", "*.tiff", "*.png", "*.jpg", "*.jpeg" };
                 // Files are sorted by full path so the estimate sees the same order on every run.
-                // A file matching two patterns would be listed twice.
+                // A file matching two patterns (on Windows "*.tif" also matches ".tiff") is listed
+                // once.
                 string[] files = exts.SelectMany(ext => Directory.GetFiles(folder, ext, SearchOption.TopDirectoryOnly))
+                                     .Distinct(StringComparer.OrdinalIgnoreCase)
                                      .OrderBy(f => f)
                                      .ToArray();
 

@@ -136,10 +136,8 @@ namespace _3D_Viewer_V2
                     }
                     catch (Exception decodeEx)
                     {
-                        // The failure is counted here, and it is counted again in the fallback
-                        // branch because bytes stays null. A single bad file therefore adds two
-                        // warnings.
-                        decodeFailures++;
+                        // The failure is counted once, in the fallback branch below, because
+                        // bytes stays null.
                         reportProgress?.Invoke((double)outputZ / Math.Max(1, includedSourceIndices.Count), "Loading volume…", "Decode warning: " + Path.GetFileName(files[idx]) + " - " + decodeEx.Message);
                     }
 

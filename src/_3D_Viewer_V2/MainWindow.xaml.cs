@@ -80,9 +80,10 @@ namespace _3D_Viewer_V2
                 string[] exts = new[] { "*.tif", "*.tiff", "*.png", "*.jpg", "*.jpeg" };
                 // Matches of several patterns are concatenated and then sorted by ordinal string,
                 // not naturally, so "10" sorts before "2". Only the count is used here. On
-                // Windows, "*.tif" also matches ".tiff", so such files may be counted twice.
+                // Windows, "*.tif" also matches ".tiff", so repeated matches are dropped.
                 string[] files = exts
                     .SelectMany(ext => Directory.GetFiles(folder, ext, SearchOption.TopDirectoryOnly))
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
                     .OrderBy(f => f)
                     .ToArray();
 
@@ -146,6 +147,7 @@ namespace _3D_Viewer_V2
                     string[] exts = new[] { "*.tif", "*.tiff", "*.png", "*.jpg", "*.jpeg" };
                     string[] files = exts
                         .SelectMany(ext => Directory.GetFiles(folder, ext, SearchOption.TopDirectoryOnly))
+                        .Distinct(StringComparer.OrdinalIgnoreCase)
                         .OrderBy(f => f)
                         .ToArray();
 
@@ -483,6 +485,7 @@ namespace _3D_Viewer_V2
                 return;
             _isLoading = true;
             _loadCts = new CancellationTokenSource();
+            _exportCts?.Dispose();
             _exportCts = new CancellationTokenSource();
             ShowLoadingOverlay("Preparing to load…");
             try
@@ -660,6 +663,7 @@ namespace _3D_Viewer_V2
             // gather only files in THAT folder
             string[] files = exts
                 .SelectMany(ext => Directory.GetFiles(folder, ext, SearchOption.TopDirectoryOnly))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(f => f, new NaturalStringComparer())
                 .ToArray();
 

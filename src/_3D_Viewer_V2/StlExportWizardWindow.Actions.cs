@@ -190,11 +190,12 @@ namespace _3D_Viewer_V2
                 // Only the top level of the folder is searched, so images in subfolders are never
                 // part of the stack.
                 var exts = new[] { "*.tif", "*.tiff", "*.png", "*.jpg", "*.jpeg" };
-                // The sort is a plain string sort of full paths, so slice order depends on file
-                // naming. For example, "s10" comes before "s2" unless the numbers are zero-padded.
+                // A file matched by two patterns (on Windows "*.tif" also matches ".tiff") is listed
+                // once, and the sort is natural, so "s2" comes before "s10" as in the main window.
                 _files = exts
                     .SelectMany(e => Directory.GetFiles(folder, e, SearchOption.TopDirectoryOnly))
-                    .OrderBy(f => f)
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
+                    .OrderBy(f => f, new MainWindow.NaturalStringComparer())
                     .ToArray();
 
                 if (_files.Length == 0)

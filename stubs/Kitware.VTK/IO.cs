@@ -82,7 +82,8 @@ namespace Kitware.VTK
 
         public static vtkImageExport New() => new vtkImageExport();
 
-        // Off: the rows are written top row first.
+        // On (the default): the rows are written as stored, row 0 first; Off: the last row first.
+        public void ImageLowerLeftOn() => _imageLowerLeft = true;
         public void ImageLowerLeftOff() => _imageLowerLeft = false;
 
         public long GetDataMemorySize()
