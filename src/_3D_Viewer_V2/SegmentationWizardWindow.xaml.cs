@@ -333,11 +333,13 @@ namespace _3D_Viewer_V2
 
         /// <summary>
         /// Enter commits the selected components if there are any, otherwise the whole mask. This
-        /// handler is on the window, so it runs even while a TextBox has focus.
+        /// handler is on the window, but Enter typed into a TextBox (slice number, spacing) is
+        /// left to the TextBox.
         /// </summary>
         private void SegmentationWizardWindow_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Return) return;
+            if (Keyboard.FocusedElement is System.Windows.Controls.TextBox) return;
 
             if (_labels == null || SelectedLabel == null) return;
 
@@ -377,6 +379,9 @@ namespace _3D_Viewer_V2
                 // sized from the first file. Slices of another size fail later when they are
                 // loaded.
                 var source = new FileListStackSource(dlg.FileName);
+                // A running follow or interpolation belongs to the previous stack and would go on
+                // writing into the new volume, so it is cancelled before the stack is replaced.
+                _cts?.Cancel();
                 _source = source;
 
                 _labels = new LabelVolume(_source.Width, _source.Height, _source.Count);
@@ -395,6 +400,7 @@ namespace _3D_Viewer_V2
                 // IMPORTANT: start at the slice user selected
                 CurrentSlice = Math.Max(0, Math.Min(_source.Count - 1, source.StartIndex));
 
+                foreach (var k in Keyframes) k.Mask.Dispose();
                 Keyframes.Clear();
                 _selectedComponents.Clear();
                 ClearMaskState();
@@ -654,6 +660,7 @@ namespace _3D_Viewer_V2
             // share this one token source.
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
+            var token = _cts.Token;
             Progress = 0;
             ProgressText = direction > 0 ? "Following components forward..." : "Following components backward...";
 
@@ -670,15 +677,19 @@ namespace _3D_Viewer_V2
 
                     while (true)
                     {
-                        // The loop reads _cts itself rather than a captured token, so a later job
-                        // that replaces _cts does not cancel this one through this check.
-                        _cts.Token.ThrowIfCancellationRequested();
+                        // The loop checks the token of its own start, which a later job cancels
+                        // when it replaces _cts.
+                        token.ThrowIfCancellationRequested();
 
                         int z2 = z + direction;
                         if (z2 < 0 || z2 >= _source.Count)
                             break;
 
-                        ComputeMaskAndCCForSlice(z2, out var mask2, out var cc2, out var stats2, out int count2);
+                        // The slice cache is not thread-safe and the UI thread uses it too, so the
+                        // slice is loaded and thresholded on the UI thread.
+                        Mat mask2 = null, cc2 = null, stats2 = null;
+                        int count2 = 0;
+                        Dispatcher.Invoke(() => ComputeMaskAndCCForSlice(z2, out mask2, out cc2, out stats2, out count2));
 
                         var chosen = ChooseBestComponentsByOverlap(mask2, cc2, stats2, count2, seed);
 
@@ -686,6 +697,7 @@ namespace _3D_Viewer_V2
                         // walk. Gating only changes whether a weak overlap is accepted.
                         if (chosen.Count == 0)
                         {
+                            mask2.Dispose(); cc2.Dispose(); stats2.Dispose();
                             if (UseOverlapGating)
                             {
                                 // no continuation found => stop
@@ -706,13 +718,17 @@ namespace _3D_Viewer_V2
 
                         // Holes are filled on what the label volume now holds for this label on
                         // z2, which includes any earlier paint of the same label, not only the
-                        // components just applied.
+                        // components just applied. The read and write back run on the UI thread,
+                        // so a paint or erase made in between is not overwritten.
                         if (PropagateFillHoles)
                         {
-                            var ex = ExtractBinaryMask(z2, labelId);
-                            FillHolesInPlace(ex);
-                            ApplyBinaryMaskToLabelVolume(ex, z2, labelId);
-                            ex.Dispose();
+                            Dispatcher.Invoke(() =>
+                            {
+                                var ex = ExtractBinaryMask(z2, labelId);
+                                FillHolesInPlace(ex);
+                                ApplyBinaryMaskToLabelVolume(ex, z2, labelId);
+                                ex.Dispose();
+                            });
                         }
 
                         mask2.Dispose(); cc2.Dispose(); stats2.Dispose();
@@ -738,10 +754,12 @@ namespace _3D_Viewer_V2
                 }
                 catch (OperationCanceledException)
                 {
+                    seed.Dispose();
                     Dispatcher.Invoke(() => ProgressText = "Follow cancelled.");
                 }
                 catch (Exception ex)
                 {
+                    seed.Dispose();
                     Dispatcher.Invoke(() => ProgressText = "Follow error: " + ex.Message);
                 }
             }, _cts.Token);
@@ -2048,6 +2066,7 @@ namespace _3D_Viewer_V2
 
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
+            var token = _cts.Token;
             Progress = 0;
             ProgressText = $"Interpolating label {A.LabelId} from slice {A.Slice} → {B.Slice} ...";
 
@@ -2064,7 +2083,7 @@ namespace _3D_Viewer_V2
 
                     for (int step = 1; step <= total; step++)
                     {
-                        _cts.Token.ThrowIfCancellationRequested();
+                        token.ThrowIfCancellationRequested();
 
                         // The weight runs evenly over the open interval. Example: keyframes at 10
                         // and 14 give three slices with w = 0.25, 0.5 and 0.75.
@@ -2546,8 +2565,8 @@ namespace _3D_Viewer_V2
 
         /// <summary>
         /// Fills enclosed background regions of a 0/255 mask in place. Background reachable from
-        /// pixel (0,0) counts as outside, and any inverted pixel still at 255 after the flood is a
-        /// hole.
+        /// any border pixel counts as outside, and any inverted pixel still at 255 after the flood
+        /// is a hole.
         /// </summary>
         private static void FillHolesInPlace(Mat mask255)
         {
@@ -2556,16 +2575,17 @@ namespace _3D_Viewer_V2
             CvInvoke.BitwiseNot(mask255, inv);
 
             // --- 2) Floodfill background from outside
-            using var ff = new Mat();
-            inv.CopyTo(ff); // must be 8-bit single channel
+            // ff is the inverse inside a one-pixel background frame, so the fill from its corner
+            // reaches all background that touches any image border, even when (0,0) is foreground.
+            using var ff = new Mat(mask255.Rows + 2, mask255.Cols + 2, DepthType.Cv8U, 1);
+            ff.SetTo(new MCvScalar(255));
+            using var ffInner = new Mat(mask255.Rows, mask255.Cols, DepthType.Cv8U, 1, ff.DataPointer + ff.Step + 1, ff.Step);
+            inv.CopyTo(ffInner); // must be 8-bit single channel
 
             // mask must be (rows+2, cols+2), 8-bit, zeros
-            using var floodMask = new Mat(mask255.Rows + 2, mask255.Cols + 2, DepthType.Cv8U, 1);
+            using var floodMask = new Mat(ff.Rows + 2, ff.Cols + 2, DepthType.Cv8U, 1);
             floodMask.SetTo(new MCvScalar(0));
 
-            // The flood starts only at (0,0). If that corner is foreground, the inverted value
-            // there is 0 and nothing is flooded, so all background would then count as holes and
-            // the whole mask would turn foreground.
             CvInvoke.FloodFill(
                 ff,
                 floodMask,
@@ -2581,7 +2601,7 @@ namespace _3D_Viewer_V2
             // --- 3) Extract holes: where ff is still 255 => holes
             using var holes = new Mat();
             CvInvoke.Threshold(
-                ff,
+                ffInner,
                 holes,
                 254,
                 255,
