@@ -104,14 +104,17 @@ namespace _3D_Viewer_V2
         }
 
         /// <summary>
-        /// Fills enclosed holes: the background reachable from the top-left corner stays out and
-        /// every other zero pixel becomes foreground. This assumes pixel (0,0) is background; if it
-        /// is foreground, holes are not filled.
+        /// Fills enclosed holes: the background reachable from the image border stays out and
+        /// every other zero pixel becomes foreground.
         /// </summary>
         private static Emgu.CV.Mat FillHoles2D(Emgu.CV.Mat bin255)
         {
-            var inv = new Emgu.CV.Mat();
-            Emgu.CV.CvInvoke.BitwiseNot(bin255, inv);
+            // inv is the inverse inside a one-pixel background frame, so the fill from its corner
+            // reaches all background that touches any image border.
+            var inv = new Emgu.CV.Mat(bin255.Rows + 2, bin255.Cols + 2, Emgu.CV.CvEnum.DepthType.Cv8U, 1);
+            inv.SetTo(new Emgu.CV.Structure.MCvScalar(255));
+            var invInner = new Emgu.CV.Mat(bin255.Rows, bin255.Cols, Emgu.CV.CvEnum.DepthType.Cv8U, 1, inv.DataPointer + inv.Step + 1, inv.Step);
+            Emgu.CV.CvInvoke.BitwiseNot(bin255, invInner);
 
             // Flood-fill masks must be two pixels larger than the image in each dimension.
             using (var ffMask = new Emgu.CV.Mat(inv.Rows + 2, inv.Cols + 2, Emgu.CV.CvEnum.DepthType.Cv8U, 1))
@@ -130,8 +133,9 @@ namespace _3D_Viewer_V2
 
             // After the fill, inv is 255 only at holes, so ORing it in closes them.
             var filled = new Emgu.CV.Mat();
-            Emgu.CV.CvInvoke.BitwiseOr(bin255, inv, filled);
+            Emgu.CV.CvInvoke.BitwiseOr(bin255, invInner, filled);
 
+            invInner.Dispose();
             inv.Dispose();
             return filled;
         }
@@ -184,7 +188,10 @@ namespace _3D_Viewer_V2
                     // The largest contour must also cover at least 0.1% of the image; e.g. 512x512
                     // needs about 262 px.
                     if (bestIdx < 0 || best < Math.Max(minArea, total * 0.001))
+                    {
+                        filled.Dispose();
                         return bin255.Clone();
+                    }
 
                     Emgu.CV.CvInvoke.DrawContours(
                         filled,

@@ -1024,14 +1024,14 @@ namespace _3D_Viewer_V2
 
                     // require all existing neighbors are 1
                     bool all = true;
-                    // A voxel on any outer face of the volume has a neighbor outside it, and that
-                    // counts as empty, so erosion always clears it.
-                    if (x > 0) all &= (cur[i - 1] == 1); else all = false;
-                    if (all && x + 1 < w) all &= (cur[i + 1] == 1); else all = false;
-                    if (all && y > 0) all &= (cur[i - w] == 1); else all = false;
-                    if (all && y + 1 < h) all &= (cur[i + w] == 1); else all = false;
-                    if (all && z > 0) all &= (cur[i - slice] == 1); else all = false;
-                    if (all && z + 1 < d) all &= (cur[i + slice] == 1); else all = false;
+                    // A neighbor outside the volume is skipped, as dilation never grew there, so
+                    // solid voxels on the outer faces are kept.
+                    if (x > 0) all &= (cur[i - 1] == 1);
+                    if (all && x + 1 < w) all &= (cur[i + 1] == 1);
+                    if (all && y > 0) all &= (cur[i - w] == 1);
+                    if (all && y + 1 < h) all &= (cur[i + w] == 1);
+                    if (all && z > 0) all &= (cur[i - slice] == 1);
+                    if (all && z + 1 < d) all &= (cur[i + slice] == 1);
 
                     nxt[i] = all ? (byte)1 : (byte)0;
                 }

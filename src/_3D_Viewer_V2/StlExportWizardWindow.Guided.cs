@@ -175,7 +175,7 @@ namespace _3D_Viewer_V2
                 {
                     int zBase = z * sliceLen;
                     for (int y = y0; y <= y1; y++)
-                        Buffer.BlockCopy(detail01, zBase + y * w, solid01, zBase + y * w, w);
+                        Buffer.BlockCopy(detail01, zBase + y * w + minX, solid01, zBase + y * w + minX, maxX - minX + 1);
                 }
                 return;
             }
@@ -188,8 +188,10 @@ namespace _3D_Viewer_V2
                 int bandSlices = Math.Max(1, (int)Math.Round(spanZ * Math.Min(0.50, detailDepthPct / 100.0)));
                 int z0 = keepMinSide ? cut : Math.Max(minZ, cut - bandSlices + 1);
                 int z1 = keepMinSide ? Math.Min(maxZ, cut + bandSlices - 1) : cut;
-                // Whole slices are copied inside the band.
-                for (int z = z0; z <= z1; z++) Buffer.BlockCopy(detail01, z * sliceLen, solid01, z * sliceLen, sliceLen);
+                // Each slice in the band is copied within the occupied X and Y bounds.
+                for (int z = z0; z <= z1; z++)
+                    for (int y = minY; y <= maxY; y++)
+                        Buffer.BlockCopy(detail01, z * sliceLen + y * w + minX, solid01, z * sliceLen + y * w + minX, maxX - minX + 1);
             }
         }
 

@@ -115,8 +115,8 @@ namespace _3D_Viewer_V2
                 if (p.FloodFill)
                 {
                     // The fill runs on the grayscale copy, not on bin. Pixels within FloodTol of
-                    // their neighbours from the center seed become 255. Only bin pixels that are
-                    // also 255 in the flooded copy survive.
+                    // their neighbours from the center seed are reached. Only bin pixels that the
+                    // fill reached survive.
                     using (var mb = gray.Clone()) // image copy that gets flooded from the center
                     using (var maskInside = new Mat(h + 2, w + 2, DepthType.Cv8U, 1))
                     {
@@ -133,11 +133,12 @@ namespace _3D_Viewer_V2
                             Emgu.CV.CvEnum.Connectivity.FourConnected,
                             Emgu.CV.CvEnum.FloodFillType.Default);
 
+                        // The fill marks each pixel it reaches in maskInside, inside its one-pixel
+                        // frame, so pixels that were already 255 but never reached stay out.
+                        using (Mat reached = new Mat(h, w, DepthType.Cv8U, 1, maskInside.DataPointer + maskInside.Step + 1, maskInside.Step))
                         using (Mat floodMask = new Mat())
                         {
-                            // Pixels that were already 255 in the grayscale copy also pass this
-                            // comparison, even if the fill never reached them.
-                            CvInvoke.Compare(mb, new ScalarArray(255), floodMask, Emgu.CV.CvEnum.CmpType.Equal);
+                            CvInvoke.Compare(reached, new ScalarArray(0), floodMask, Emgu.CV.CvEnum.CmpType.GreaterThan);
                             CvInvoke.BitwiseAnd(bin, floodMask, bin);
                         }
                     }
@@ -376,11 +377,10 @@ namespace _3D_Viewer_V2
             // Queue uses local coords
             var q = new Queue<int>(lx * ly);
 
-            // Packs local band coordinates into one int, 10 bits per axis. Example: (3,2,1) packs
-            // to 3*1048576 + 2*1024 + 1. A band wider than 1024 on any axis would overlap fields,
-            // and the decode masks with 1023.
+            // Packs local band coordinates into their index in visited, Z fastest. Example: (3,2,1)
+            // packs to (3*ly + 2)*lz + 1. It fits an int because visited holds that many entries.
             int Pack(int x, int y, int z)
-                => (x << 20) | (y << 10) | z; // supports up to 1024 in each axis
+                => (x * ly + y) * lz + z;
 
             // Seed from the cut face only, and only through voids (raw01 == 0)
             if (dir == "X-" || dir == "X+")
@@ -445,9 +445,9 @@ namespace _3D_Viewer_V2
             while (q.Count > 0)
             {
                 int k = q.Dequeue();
-                int lx0 = (k >> 20) & 1023;
-                int ly0 = (k >> 10) & 1023;
-                int lz0 = k & 1023;
+                int lx0 = k / lz / ly;
+                int ly0 = (k / lz) % ly;
+                int lz0 = k % lz;
 
                 int x = xMin + lx0;
                 int y = yMin + ly0;
