@@ -391,6 +391,8 @@ namespace _3D_Viewer_V2
             double xRes = 25400.0 / sp[0];   // pixels/inch
             double yRes = 25400.0 / sp[1];   // pixels/inch
 
+            double[] range = vol.GetScalarRange();
+
             for (int z = z0; z <= z1; z++)
             {
                 token.ThrowIfCancellationRequested();
@@ -400,7 +402,7 @@ namespace _3D_Viewer_V2
                 ex.SetVOI(x0, x1, y0, y1, z, z);
                 ex.Update();
 
-                ushort[] pixels = VtkSliceToUShortPixels(ex.GetOutput(), out int wOut, out int hOut);
+                ushort[] pixels = VtkSliceToUShortPixels(ex.GetOutput(), range[0], range[1], out int wOut, out int hOut);
 
                 ex.Dispose();
 
@@ -466,15 +468,14 @@ namespace _3D_Viewer_V2
             }
         }
 
-        // Converts a VTK 2D image into a tightly packed ushort[] of size w*h, y-major.
-        private ushort[] VtkSliceToUShortPixels(vtkImageData slice2d, out int width, out int height)
+        // Converts a VTK 2D image into a tightly packed ushort[] of size w*h, y-major, with min..max
+        // (the whole stack's range, so every slice is scaled alike) mapped onto 0..65535.
+        private ushort[] VtkSliceToUShortPixels(vtkImageData slice2d, double min, double max, out int width, out int height)
         {
             int[] ext = slice2d.GetExtent();
             width = (ext[1] - ext[0] + 1);
             height = (ext[3] - ext[2] + 1);
 
-            double[] r = slice2d.GetScalarRange();
-            double min = r[0], max = r[1];
             if (max <= min) max = min + 1.0;
 
             // Normalize to 16-bit
@@ -552,7 +553,7 @@ namespace _3D_Viewer_V2
                 await Task.Run(() =>
                 {
                     ExportXYStack_AsTiff_WithCmResolution(
-                        _currentVolumeImage,
+                        exportCopy,
                         Path.Combine(dlg.SelectedPath, "XY"),
                         _exportCts.Token);
                 });
@@ -1135,10 +1136,10 @@ namespace _3D_Viewer_V2
             OpenStlWizardAndApply();
         }
 
-        // User clicked the checkbox, MUST lock plane
+        // User clicked the checkbox: its state locks or releases the plane
         private void chkLockMeasurePlane_Click(object sender, RoutedEventArgs e)
         {
-            _lockCurrentMeasurementToPlane = true;
+            _lockCurrentMeasurementToPlane = chkLockMeasurePlane.IsChecked == true;
 
             if (_lockCurrentMeasurementToPlane && _isCreating && _activeMeasurement != null
             && CurrentPlane != MeasurementPlane.None)

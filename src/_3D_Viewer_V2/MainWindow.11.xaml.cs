@@ -96,9 +96,9 @@ namespace _3D_Viewer_V2
             w2if.Update();
 
             var writer = vtkPNGWriter.New();
-            // GetTempFileName creates an empty file at its own path; appending ".png" writes to a
-            // second path, so only the ".png" file is deleted below.
-            string tempPath = System.IO.Path.GetTempFileName() + ".png";
+            // A fresh name in the temp folder, so no file is made but the PNG, which is deleted
+            // below.
+            string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
             writer.SetFileName(tempPath);
             writer.SetInputConnection(w2if.GetOutputPort());
             writer.Write();

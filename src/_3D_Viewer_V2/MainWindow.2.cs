@@ -45,6 +45,9 @@ namespace _3D_Viewer_V2
             // =======================================================
             // ✅ 2) NORMAL MODES (Surface / Volume / MIP)
             // =======================================================
+            // The projection planes leave the scene with projection mode.
+            if (_xyzAssembly != null) _renderer.RemoveViewProp(_xyzAssembly);
+
             bool isSurface = _renderMode == RenderMode.SurfaceIso;
 
             // ✅ Disable ISO panel ONLY when not in Surface mode
@@ -615,8 +618,12 @@ namespace _3D_Viewer_V2
             var t = _volume.GetUserTransform();
             if (t != null)
             {
-                // Pass it through as an abstract transform (what Reslice expects)
-                reslice.SetResliceTransform(t);
+                // The reslice transform maps output points to input points, so the inverse of
+                // the volume transform is passed: the output then holds the data as shown.
+                var inverse = vtkTransform.New();
+                inverse.DeepCopy(t);
+                inverse.Inverse();
+                reslice.SetResliceTransform(inverse);
             }
             // if t == null => no user transform => nothing to apply
 

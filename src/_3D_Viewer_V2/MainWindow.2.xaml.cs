@@ -794,12 +794,14 @@ namespace _3D_Viewer_V2
             // 3) YZ slice (sagittal): position X at midpoint of crop
             var axesYZ = vtkMatrix4x4.New();
             axesYZ.Identity();
-            // This swaps the X and Y axis rows, so the output plane spans Y and Z and the slice
-            // position lies along X.
+            // The output axes are Y, Z and X in turn, so the output plane spans Y and Z and the
+            // slice position lies along X.
             axesYZ.SetElement(0, 0, 0.0);
-            axesYZ.SetElement(0, 1, 1.0);
+            axesYZ.SetElement(0, 2, 1.0);
             axesYZ.SetElement(1, 0, 1.0);
             axesYZ.SetElement(1, 1, 0.0);
+            axesYZ.SetElement(2, 1, 1.0);
+            axesYZ.SetElement(2, 2, 0.0);
             axesYZ.SetElement(0, 3, cx);
             _resliceYZ.SetResliceAxes(axesYZ);
 

@@ -194,15 +194,17 @@ namespace _3D_Viewer_V2
             if (center == null || center.Length < 3)
                 center = _volumeCenter ?? new double[3];
 
+            // The transform pre-multiplies, so T(center) * R * T(-center) takes the calls in that
+            // order and rotates about the centre.
             var t = vtkTransform.New();
             t.Identity();
-            t.Translate(-center[0], -center[1], -center[2]);
+            t.Translate(center[0], center[1], center[2]);
 
             if (Math.Abs(_rotX) > 1e-9) t.RotateX(_rotX);
             if (Math.Abs(_rotY) > 1e-9) t.RotateY(_rotY);
             if (Math.Abs(_rotZ) > 1e-9) t.RotateZ(_rotZ);
 
-            t.Translate(center[0], center[1], center[2]);
+            t.Translate(-center[0], -center[1], -center[2]);
             if (_renderer != null)
             {
                 var cam = _renderer.GetActiveCamera();

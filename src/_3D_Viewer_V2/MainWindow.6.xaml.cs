@@ -734,6 +734,11 @@ namespace _3D_Viewer_V2
             _exportWindow?.SetBusy($"Rendering video ({totalFrames} frames at {fps} FPS)...");
             LogToExportWindow($"Starting MP4 export: {totalFrames} frames, {fps} FPS, {w}x{h}");
 
+            // A unique temp folder per export keeps concurrent or leftover exports from
+            // colliding. Pass 1b saves each rendered frame there for pass 2 to read.
+            var tempDir = Path.Combine(Path.GetTempPath(), "VolumeExport_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(tempDir);
+
             // ---------- PASS 1b: render on VTK (UI thread only) ----------
             var states = new Stamp[totalFrames];
             for (int i = 0; i < totalFrames; i++)
@@ -753,14 +758,19 @@ namespace _3D_Viewer_V2
                     RenderWindow.RenderWindow.Render();
 
                     // All VTK rendering and capture runs on the UI thread through
-                    // Dispatcher.Invoke. The temp file name is fixed and is overwritten on every
-                    // frame.
-                    SaveCurrentFrame("temp.png");
+                    // Dispatcher.Invoke. Each frame is saved under its own index in the temp
+                    // folder.
+                    string framePath = Path.Combine(tempDir, $"frame_{i:000000}.png");
+                    SaveCurrentFrame(framePath);
 
-                    var bmp = new System.Drawing.Bitmap("temp.png");
+                    var bmp = new System.Drawing.Bitmap(framePath);
                     states[i] = ExtractStampStateFromBitmap(bmp);
                     bmp.Dispose();
                 });
+
+                // Waiting a moment lets the dispatcher repaint and handle the cancel button
+                // between frames; Delay also notices token cancellation.
+                await Task.Delay(1, token);
             }
 
             // ---------- PASS 2: encode in parallel ----------
@@ -768,11 +778,6 @@ namespace _3D_Viewer_V2
 
             await Task.Run(() =>
             {
-                // A unique temp folder per export keeps concurrent or leftover exports from
-                // colliding.
-                var tempDir = Path.Combine(Path.GetTempPath(), "VolumeExport_" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(tempDir);
-
                 try
                 {
                     var encodeOptions = new ParallelOptions
@@ -790,8 +795,9 @@ namespace _3D_Viewer_V2
                         {
                             bool isFirst = (idx == 0);
                             // The states index is shifted back by one and clamped at 0. Frame 0 is
-                            // flagged as the first frame.
-                            BuildAndSaveStampFrame(states, Math.Max(0, idx -  1), bmp, bmp.Width, bmp.Height, path, isFirst, true);
+                            // flagged as the first frame. The video frame, at the export size, goes
+                            // to its own file, since the rendered one is still open.
+                            BuildAndSaveStampFrame(states, Math.Max(0, idx -  1), bmp, outputWidth, outputHeight, Path.Combine(tempDir, $"video_{idx:000000}.png"), isFirst, true);
                         }
 
                         // The counter is incremented atomically because Parallel.For calls this
@@ -806,10 +812,31 @@ namespace _3D_Viewer_V2
                         _exportWindow?.SetBusy($"Assembling video ({totalFrames} frames)...");
                         LogToExportWindow("Gray encode via GDI+ complete; wrapping up video.");
                     });
+
+                    // The frames are written in order to the chosen path; the writer reports the
+                    // file it really wrote, which may have another extension.
+                    using (var writer = OpenStampVideoWriter(outputPath, outputWidth, outputHeight, fps, out outputPath))
+                    {
+                        for (int idx = 0; idx < totalFrames; idx++)
+                        {
+                            token.ThrowIfCancellationRequested();
+                            using (var bmp = new System.Drawing.Bitmap(Path.Combine(tempDir, $"video_{idx:000000}.png")))
+                            {
+                                // A 24-bit bitmap holds its pixels as BGR rows, as the writer
+                                // takes them.
+                                var bits = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                                using (var frame = new Mat(bmp.Height, bmp.Width, DepthType.Cv8U, 3, bits.Scan0, bits.Stride))
+                                    writer.Write(frame);
+                                bmp.UnlockBits(bits);
+                            }
+                        }
+                    }
                 }
                 catch
                 {
-                    // ignore errors during encoding
+                    // Errors and cancellation go on to the caller; the temp folder is still
+                    // removed below.
+                    throw;
                 }
                 finally
                 {
@@ -1273,15 +1300,16 @@ namespace _3D_Viewer_V2
         {
             double[] center = GetCurrentDataCenter();
 
-            // Full CT-like transform: T(center) * Rx * Ry * Rz * T(-center)
+            // Full CT-like transform: T(center) * Rx * Ry * Rz * T(-center). The transform
+            // pre-multiplies, so the calls come in that order.
             _orientationTransform.Identity();
-            _orientationTransform.Translate(-center[0], -center[1], -center[2]);
+            _orientationTransform.Translate(center[0], center[1], center[2]);
 
             _orientationTransform.RotateX(_rotX);
             _orientationTransform.RotateY(_rotY);
             _orientationTransform.RotateZ(_rotZ);
 
-            _orientationTransform.Translate(center[0], center[1], center[2]);
+            _orientationTransform.Translate(-center[0], -center[1], -center[2]);
 
             if (_volume != null)
                 _volume.SetUserTransform(_orientationTransform);
@@ -1293,9 +1321,10 @@ namespace _3D_Viewer_V2
             RenderWindow?.RenderWindow?.Render();
         }
         /// <summary>
-        /// One stride is used on all three axes. For example, with 1,000,000 voxels and maxPoints
-        /// 10,000, the stride is 100, so every 100th voxel is visited per axis. Only positive
-        /// values are kept, and at most maxPoints points are returned.
+        /// One stride is used on all three axes, the cube root of voxels per point rounded up. For
+        /// example, with 1,000,000 voxels and maxPoints 10,000, the stride is 5, so every 5th voxel
+        /// is visited per axis (8,000 voxels). Only positive values are kept, and at most maxPoints
+        /// points are returned.
         /// </summary>
         private vtkPoints SampleImagePoints(vtkImageData img, int maxPoints)
         {
@@ -1306,7 +1335,7 @@ namespace _3D_Viewer_V2
             double[] origin = img.GetOrigin();
 
             int total = dims[0] * dims[1] * dims[2];
-            int stride = Math.Max(1, total / maxPoints); // sample stride to keep point count manageable
+            int stride = Math.Max(1, (int)Math.Ceiling(Math.Pow((double)total / maxPoints, 1.0 / 3.0))); // sample stride to keep point count manageable
 
             int inserted = 0;
 

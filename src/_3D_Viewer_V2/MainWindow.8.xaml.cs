@@ -633,7 +633,7 @@ namespace _3D_Viewer_V2
             // If every candidate were skipped, +Z would remain. A unit direction cannot be
             // near-parallel to all three axes, though.
             System.Windows.Media.Media3D.Vector3D best = new System.Windows.Media.Media3D.Vector3D(0, 0, 1);
-            double bestDot = double.NegativeInfinity;
+            double bestDot = 0.0;
 
             // Of the six signed world axes, this picks the one most in line with the current up,
             // skipping any within about 18° of the view direction. The sign is flipped to match

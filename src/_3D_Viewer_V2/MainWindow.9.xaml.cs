@@ -678,7 +678,7 @@ namespace _3D_Viewer_V2
         {
             try
             {
-                var p = Process.GetCurrentProcess();
+                using var p = Process.GetCurrentProcess();
 
                 // Memory (bytes -> MB)
                 long ws = p.WorkingSet64;
