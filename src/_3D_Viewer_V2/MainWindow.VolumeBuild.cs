@@ -22,7 +22,7 @@ namespace _3D_Viewer_V2
             if (_renderer == null) return;
 
             // =======================================================
-            // ✅ 1) XYZ PROJECTIONS MODE (three planes visible)
+            // 1) XYZ PROJECTIONS MODE (three planes visible)
             // =======================================================
             if (_renderMode == RenderMode.ProjectionXYZ)
             {
@@ -43,14 +43,14 @@ namespace _3D_Viewer_V2
             }
 
             // =======================================================
-            // ✅ 2) NORMAL MODES (Surface / Volume / MIP)
+            // 2) NORMAL MODES (Surface / Volume / MIP)
             // =======================================================
             // The projection planes leave the scene with projection mode.
             if (_xyzAssembly != null) _renderer.RemoveViewProp(_xyzAssembly);
 
             bool isSurface = _renderMode == RenderMode.SurfaceIso;
 
-            // ✅ Disable ISO panel ONLY when not in Surface mode
+            // Disable ISO panel ONLY when not in Surface mode
             if (panelIso != null)
             {
                 panelIso.IsEnabled = isSurface;
@@ -128,7 +128,7 @@ namespace _3D_Viewer_V2
             int k_est = (int)Math.Ceiling(k_total / (double)skip);
             int W = -1, H = -1;
 
-            // ✅ Live progress (console)
+            // Live progress (console)
             var swLoad = Stopwatch.StartNew();
             Console.WriteLine($"[INFO] Loading {k_total} slices with scale {scale:P0}, skip {skip}…");
 
@@ -189,7 +189,7 @@ namespace _3D_Viewer_V2
                 appendZ.AddInputConnection(imp.GetOutputPort());
                 loaded++;
 
-                // ✅ Update console progress (throttle to reduce UI overhead)
+                // Update console progress (throttle to reduce UI overhead)
                 if ((loaded % 2 == 0) || (loaded == 1))
                 {
                     // k is the 1-based position in the skipped sequence and is capped at k_est, so
@@ -224,7 +224,7 @@ namespace _3D_Viewer_V2
 
             appendZ.Update();
 
-            // ✅ Final line after progress (with newline)
+            // Final line after progress (with newline)
             swLoad.Stop();
             Console.WriteLine($"\n✅ Finished loading {loaded} slices in {swLoad.Elapsed.TotalSeconds:F1} s.");
             if (token.IsCancellationRequested)
@@ -413,7 +413,7 @@ namespace _3D_Viewer_V2
 
                 WriteTiff2D_UShortScaled(voi.GetOutput(), outPath, minV, maxV);
 
-                // ✅ Safe dispose
+                // Safe dispose
                 ((Kitware.mummy.Runtime.WrappedObject)voi).Dispose();
 
                 // The resolution tags are patched after the writer has closed the file, and this
@@ -442,7 +442,7 @@ namespace _3D_Viewer_V2
             // is removed before the replacement is added.
             ClearScene();
 
-            var imgBase = result.Processed;      // ✅ we will use THIS for rendering
+            var imgBase = result.Processed;      // we will use THIS for rendering
 
             double adjVX = result.AdjustedVoxelX;
             double adjVY = result.AdjustedVoxelY;
@@ -459,7 +459,7 @@ namespace _3D_Viewer_V2
             // Transfer functions
             var prop = vtkVolumeProperty.New();
             prop.SetInterpolationTypeToLinear();
-            UpdateOpacityUnitDistanceFromSpacing(); // ✅
+            UpdateOpacityUnitDistanceFromSpacing();
 
             var op = vtkPiecewiseFunction.New();
             op.AddPoint(0, 0);
@@ -487,13 +487,13 @@ namespace _3D_Viewer_V2
             prop.SetGradientOpacity(_gradOpacity);
             prop.DisableGradientOpacityOff();
 
-            // ✅ keep references BEFORE applying UI settings
+            // keep references BEFORE applying UI settings
             // Keep references
             _volumeMapper = volumeMapper;
             _volumeProperty = prop;
 
-            _opacity = op;   // ✅ used by UI controls
-            _color = col;    // ✅ used by UI controls
+            _opacity = op;   // used by UI controls
+            _color = col;    // used by UI controls
 
             // Save originals for colormap fallback
             _opacityBase = op;

@@ -19,9 +19,6 @@ using UpDown = Syncfusion.Windows.Shared.UpDown;
 using Path = System.IO.Path;
 using Color = System.Windows.Media.Color;
 
-// ---------------------------
-// additional usings
-// ---------------------------
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -490,13 +487,13 @@ namespace _3D_Viewer_V2
             ShowLoadingOverlay("Preparing to load…");
             try
             {
-                // 1) Save current UI state BEFORE we leave the UI thread (must-have)
+                // 1) Save current UI state BEFORE we leave the UI thread
                 SaveSettings();
 
-                // 2) Capture ALL UI-dependent inputs into a config object (must-have)
+                // 2) Capture ALL UI-dependent inputs into a config object
                 var config = CaptureLoadConfig(path);
 
-                // 3) Heavy work on a background thread (must-have for snappy UI / Esc)
+                // 3) Heavy work on a background thread (for snappy UI / Esc)
                 VolumeBuildResult result = await Task.Run(() =>
                 BuildVolumeData(config, _loadCts.Token, (p, status, log) =>
                         UpdateLoadingOverlay(p, status, log)));
