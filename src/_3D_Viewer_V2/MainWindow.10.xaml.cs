@@ -700,7 +700,7 @@ namespace _3D_Viewer_V2
 
         private void btnQuickCreateSTL_Click(object sender, RoutedEventArgs e)
         {
-            OpenStlWizardAndApply1();
+            OpenStlWizardAndBuild();
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)

@@ -159,12 +159,12 @@ namespace _3D_Viewer_V2
             if (_exportWindow != null) _exportWindow.UpdateStatus("Cancelling…");
         }
 
-        public Kitware.VTK.vtkPiecewiseFunction GetOpacityFromMaxMin(double Mininimum, double Maximum)
+        public Kitware.VTK.vtkPiecewiseFunction GetOpacityFromMaxMin(double Minimum, double Maximum)
         {
             Kitware.VTK.vtkPiecewiseFunction p = new Kitware.VTK.vtkPiecewiseFunction();
 
             // Opacity rises linearly from 0 at the minimum to 1 at the maximum.
-            p.AddPoint(Mininimum, 0);
+            p.AddPoint(Minimum, 0);
             p.AddPoint(Maximum, 1);
 
             return p;

@@ -248,10 +248,10 @@ namespace _3D_Viewer_V2
             if (target == null) return false;
             try
             {
-                var method = target.GetType().GetMethods()
+                var methods = target.GetType().GetMethods()
                     .Where(m => string.Equals(m.Name, methodName, StringComparison.Ordinal) && m.GetParameters().Length == (args?.Length ?? 0))
                     .ToArray();
-                foreach (var m in method)
+                foreach (var m in methods)
                 {
                     try
                     {

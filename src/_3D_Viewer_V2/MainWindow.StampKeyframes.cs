@@ -569,14 +569,14 @@ namespace _3D_Viewer_V2
             {
                 // Framing uses the crop that ApplyCrop has just set, so this block must come after
                 // the crop step.
-                var b6 = GetCurrentRoiOrFullBounds();
+                var bounds = GetCurrentRoiOrFullBounds();
                 cam = _renderer.GetActiveCamera();
 
                 double padFraction = 0.0;
                 if (double.TryParse(updnCameraPadding.Value.ToString(), out var pad))
                     padFraction = Math.Max(0.0, pad / 100.0);
 
-                AutoFrameCamera(cam, b6, padFraction);
+                AutoFrameCamera(cam, bounds, padFraction);
             }
 
 

@@ -442,7 +442,7 @@ namespace _3D_Viewer_V2
             // is removed before the replacement is added.
             ClearScene();
 
-            var imgBase = result.Processed;      // we will use THIS for rendering
+            var processedImage = result.Processed;      // we will use THIS for rendering
 
             double adjVX = result.AdjustedVoxelX;
             double adjVY = result.AdjustedVoxelY;
@@ -450,7 +450,7 @@ namespace _3D_Viewer_V2
 
             // Volume mapper
             var volumeMapper = vtkSmartVolumeMapper.New();
-            volumeMapper.SetInput(imgBase);
+            volumeMapper.SetInput(processedImage);
             volumeMapper.SetRequestedRenderModeToRayCast();
             // This runs before _volumeMapper and _volumeProperty are reassigned, so at that point
             // it still sees the previous volume's objects.

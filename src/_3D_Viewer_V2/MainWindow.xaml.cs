@@ -62,9 +62,9 @@ namespace _3D_Viewer_V2
             }
 
             currentLoadedPath = tbDirectory.Text = directory;
-            var name2 = GuessDatasetName(currentLoadedPath);
-            this.Title = "3D Viewer - " + name2;
-            this.Filename = name2;
+            var name = GuessDatasetName(currentLoadedPath);
+            this.Title = "3D Viewer - " + name;
+            this.Filename = name;
             try
             {
                 string folder = Path.GetDirectoryName(currentLoadedPath);
@@ -845,7 +845,7 @@ namespace _3D_Viewer_V2
             }
         }
 
-        private void OpenStlWizardAndApply1()
+        private void OpenStlWizardAndBuild()
         {
             // Grab current UI values to seed the wizard
             double alphaMin = rsOpacity?.RangeStart ?? 0.0;
