@@ -495,9 +495,9 @@ namespace _3D_Viewer_V2
             int skip = Math.Max(1, (int)updnSkipImages.Value.Value);
 
             // Physical voxel sizes (µm)
-            double physXY = (double)updn2DXYVoxel.Value.Value; // X,Y
-            double physY = (double)updn2DXYVoxel.Value.Value; // X,Y
-            double physZ = (double)updn2DZVoxel.Value.Value; // Z
+            double physXY = updn2DXYVoxel.Value.Value; // X,Y
+            double physY = updn2DXYVoxel.Value.Value; // X,Y
+            double physZ = updn2DZVoxel.Value.Value; // Z
 
             // Effective spacing: physical size divided by scale factor
             double vx = physXY / scaleFactor;  // X spacing

@@ -414,7 +414,7 @@ namespace _3D_Viewer_V2
                 WriteTiff2D_UShortScaled(voi.GetOutput(), outPath, minV, maxV);
 
                 // Safe dispose
-                ((Kitware.mummy.Runtime.WrappedObject)voi).Dispose();
+                voi.Dispose();
 
                 // The resolution tags are patched after the writer has closed the file, and this
                 // step relies on the file already existing on disk.

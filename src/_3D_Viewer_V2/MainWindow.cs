@@ -215,24 +215,24 @@ if (chkMapColorToOpacity != null && rsOpacity != null && rsColour != null)
                                 _3D_Viewer_V2.Properties.Settings.Default.IgnoreQuality = chkIgnoreQuality.IsChecked.Value;
 
                                  _3D_Viewer_V2.Properties.Settings.Default.Directory = tbDirectory.Text;
-                                 _3D_Viewer_V2.Properties.Settings.Default.Resize = (double)updn2DScale.Value.Value;
-                                 _3D_Viewer_V2.Properties.Settings.Default.XYVoxel = (double)updn2DXYVoxel.Value.Value;
-                                 _3D_Viewer_V2.Properties.Settings.Default.ZVoxel = (double)updn2DZVoxel.Value.Value;
-                                 _3D_Viewer_V2.Properties.Settings.Default.Skips = (double)updnSkipImages.Value.Value;
-                                 _3D_Viewer_V2.Properties.Settings.Default.FOV = (double)updnCameraFov.Value.Value;
-                                 _3D_Viewer_V2.Properties.Settings.Default.CameraPadding = (double)updnCameraPadding.Value.Value;
+                                 _3D_Viewer_V2.Properties.Settings.Default.Resize = updn2DScale.Value.Value;
+                                 _3D_Viewer_V2.Properties.Settings.Default.XYVoxel = updn2DXYVoxel.Value.Value;
+                                 _3D_Viewer_V2.Properties.Settings.Default.ZVoxel = updn2DZVoxel.Value.Value;
+                                 _3D_Viewer_V2.Properties.Settings.Default.Skips = updnSkipImages.Value.Value;
+                                 _3D_Viewer_V2.Properties.Settings.Default.FOV = updnCameraFov.Value.Value;
+                                 _3D_Viewer_V2.Properties.Settings.Default.CameraPadding = updnCameraPadding.Value.Value;
                                  _3D_Viewer_V2.Properties.Settings.Default.AutoFrame = chkAutoFrame.IsChecked.Value;
 
                                  // Save Section Processing Settings (UI values)
                                  _3D_Viewer_V2.Properties.Settings.Default.Gaussian = chkGaussian.IsChecked.Value;
-                                 _3D_Viewer_V2.Properties.Settings.Default.GaussianSigma = (double)updnGaussianSigma.Value.Value;
+                                 _3D_Viewer_V2.Properties.Settings.Default.GaussianSigma = updnGaussianSigma.Value.Value;
                                  _3D_Viewer_V2.Properties.Settings.Default.Invert = chkInvert.IsChecked.Value;
                                  _3D_Viewer_V2.Properties.Settings.Default.Normalise = chkNormalize.IsChecked.Value;
                                  _3D_Viewer_V2.Properties.Settings.Default.Median = chkMedian.IsChecked.Value;
                                  _3D_Viewer_V2.Properties.Settings.Default.MedianKernel = updnMedianKernel.Value.Value;
                                  _3D_Viewer_V2.Properties.Settings.Default.SharpenEdges = chkSharpen.IsChecked.Value;
                                  _3D_Viewer_V2.Properties.Settings.Default.MovieMakerFastPreview = chkFastStampPreview.IsChecked.Value;
-                                 _3D_Viewer_V2.Properties.Settings.Default.MovieMakerFPS = (double)updnExportFps.Value.Value;
+                                 _3D_Viewer_V2.Properties.Settings.Default.MovieMakerFPS = updnExportFps.Value.Value;
                                  _3D_Viewer_V2.Properties.Settings.Default.MovieMakerResolutionIndex = cbExportResolution.SelectedIndex;
 
                                 // Save Advanced Settings
