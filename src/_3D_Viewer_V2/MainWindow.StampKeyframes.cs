@@ -88,8 +88,7 @@ namespace _3D_Viewer_V2
                 return full; // no crop, use full model
 
             // Cropping planes define the user ROI
-            double[] crop = new double[6];
-            crop = _volumeMapper.GetCroppingRegionPlanes();
+            double[] crop = _volumeMapper.GetCroppingRegionPlanes();
 
             // These crop planes are already world-space, so we can use them directly
             return new double[]
@@ -382,8 +381,7 @@ namespace _3D_Viewer_V2
         {
             var map = _volume.GetMapper() as vtkSmartVolumeMapper;
             // 1) Read crop box from current mapper
-            double[] crop = new double[6];
-            crop = map.GetCroppingRegionPlanes();
+            double[] crop = map.GetCroppingRegionPlanes();
 
             // 2) If cropping is not enabled, use full volume bounds
             bool cropEnabled = map.GetCropping() == 1;

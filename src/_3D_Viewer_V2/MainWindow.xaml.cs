@@ -691,7 +691,7 @@ namespace _3D_Viewer_V2
             sliceMax = Math.Max(sliceMin, Math.Min(numImages, sliceMax));
 
             // Build config WITHOUT touching UI afterward
-            var cfg = new LoadConfig
+            return new LoadConfig
             {
                 Path = path,
                 MinSlice = sliceMin,
@@ -710,7 +710,6 @@ namespace _3D_Viewer_V2
                 DoSharpen = (chkSharpen?.IsChecked == true),
                 SaveOnLoad = chxExportImageswhenLoading.IsChecked.Value
             };
-            return cfg;
         }
 
         private void UpdateOpacityUnitDistanceFromSpacing()
@@ -930,8 +929,7 @@ namespace _3D_Viewer_V2
             var win = (StlExportWizardWindow)sender;
             if (win != null)
             {
-                vtkActor tempActor = new vtkActor();
-                tempActor = win.GetFirstActorOrNull();
+                vtkActor tempActor = win.GetFirstActorOrNull();
                 // The actor the wizard creates when it loads gets a mapper only with a built mesh.
                 if (tempActor != null && tempActor.GetMapper() != null)
                 {
