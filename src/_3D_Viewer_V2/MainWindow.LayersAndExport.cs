@@ -219,8 +219,8 @@ namespace _3D_Viewer_V2
                     {
                         if (Layers.Count > 0)
                         {
-                            var layersSnap0 = Layers.ToList();
-                            var brightest = layersSnap0
+                            var layersSnap = Layers.ToList();
+                            var brightest = layersSnap
                                 .OrderByDescending(x => x?.Config?.DisplayIntensity ?? 0.0)
                                 .FirstOrDefault(x => x?.Original != null);
 
@@ -785,8 +785,8 @@ namespace _3D_Viewer_V2
                 return;
             }
 
-            var xml = GetExportSizeFromCombo(cbExportResolutionImage, RenderWindow.RenderWindow);
-            int width = xml.Item1, height = xml.Item2;
+            var size = GetExportSizeFromCombo(cbExportResolutionImage, RenderWindow.RenderWindow);
+            int width = size.Item1, height = size.Item2;
 
             var dlg = new Microsoft.Win32.SaveFileDialog
             {

@@ -250,7 +250,7 @@ namespace _3D_Viewer_V2
             // Prefer the resized volume bounds so the plane always covers the whole data,
             // even right after a volume resize (before crop has been re-initialized).
             var img = _volumeMapper?.GetInput();
-            double[] volumeData = img != null ? img.GetBounds() : _volume.GetBounds();
+            double[] volumeBounds = img != null ? img.GetBounds() : _volume.GetBounds();
             double x0 = _cropXMinWorld;
             double x1 = _cropXMaxWorld;
             double y0 = _cropYMinWorld;
@@ -261,9 +261,9 @@ namespace _3D_Viewer_V2
             // A crop axis that is empty or inverted (max <= min) falls back to the full volume
             // bounds on that axis. The result is written back into the crop fields, so later
             // clamping and snapping use the same box.
-            if (x1 <= x0) { x0 = volumeData[0]; x1 = volumeData[1]; }
-            if (y1 <= y0) { y0 = volumeData[2]; y1 = volumeData[3]; }
-            if (z1 <= z0) { z0 = volumeData[4]; z1 = volumeData[5]; }
+            if (x1 <= x0) { x0 = volumeBounds[0]; x1 = volumeBounds[1]; }
+            if (y1 <= y0) { y0 = volumeBounds[2]; y1 = volumeBounds[3]; }
+            if (z1 <= z0) { z0 = volumeBounds[4]; z1 = volumeBounds[5]; }
 
             _cropXMinWorld = x0;
             _cropXMaxWorld = x1;

@@ -65,11 +65,11 @@ namespace _3D_Viewer_V2
             var visibleIds = new HashSet<Guid>(s.VisibleMeasurements ?? new List<Guid>());
             // An empty id list means the stamp recorded no visibility, so every measurement is
             // shown rather than hiding all of them.
-            bool isOldStamp = visibleIds.Count > 0;
+            bool hasVisibilityList = visibleIds.Count > 0;
 
             foreach (var m in MeasurementsVM.Items)
             {
-                bool show = isOldStamp ? visibleIds.Contains(m.Id) : true;
+                bool show = hasVisibilityList ? visibleIds.Contains(m.Id) : true;
                 m.IsVisible = show;
 
                 // ✅ Always ensure the line exists and is updated

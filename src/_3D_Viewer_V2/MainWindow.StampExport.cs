@@ -156,10 +156,10 @@ namespace _3D_Viewer_V2
                     // The Mat wraps VTK's buffer without copying, so it is valid only until the
                     // next exporter.Update(); CvtColor copies it out first. Row stride is iw *
                     // comps, which assumes VTK rows are tightly packed.
-                    using (var vtkBgr = new Emgu.CV.Mat(ih, iw, DepthType.Cv8U, comps, ptr, iw * comps))
+                    using (var vtkRgb = new Emgu.CV.Mat(ih, iw, DepthType.Cv8U, comps, ptr, iw * comps))
                     using (var bgr = new Emgu.CV.Mat())
                     {
-                        CvInvoke.CvtColor(vtkBgr, bgr, Emgu.CV.CvEnum.ColorConversion.Rgb2Bgr);
+                        CvInvoke.CvtColor(vtkRgb, bgr, Emgu.CV.CvEnum.ColorConversion.Rgb2Bgr);
                         // VTK images have their origin at the bottom-left while OpenCV rows run
                         // top-down, so every frame is flipped vertically before writing.
                         CvInvoke.Flip(bgr, bgr, Emgu.CV.CvEnum.FlipType.Vertical);
@@ -339,10 +339,10 @@ namespace _3D_Viewer_V2
 
                     if (iw <= 0 || ih <= 0 || comps < 3) throw new InvalidOperationException("Unexpected VTK image size/components during export.");
 
-                    using (var vtkBgr = new Mat(ih, iw, DepthType.Cv8U, comps, ptr, iw * comps))
+                    using (var vtkRgb = new Mat(ih, iw, DepthType.Cv8U, comps, ptr, iw * comps))
                     using (var bgr = new Mat())
                     {
-                        CvInvoke.CvtColor(vtkBgr, bgr, ColorConversion.Rgb2Bgr);
+                        CvInvoke.CvtColor(vtkRgb, bgr, ColorConversion.Rgb2Bgr);
                         CvInvoke.Flip(bgr, bgr, FlipType.Vertical);
 
                         using (var final = new Mat())
