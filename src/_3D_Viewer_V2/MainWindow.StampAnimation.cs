@@ -1236,7 +1236,7 @@ namespace _3D_Viewer_V2
                 else if (System.Windows.Application.Current.Properties["PassedArgument"].ToString() == "STL_WIZARD")
                 {
                     // The main window hides itself. Each wizard is owned by it, and closing the
-                    // wizard shuts down the app through W_Closing.
+                    // wizard shuts down the app through ModeWindow_Closing.
                     Hide();
                     Visibility = System.Windows.Visibility.Collapsed;
                     // Resolve current dataset (in-memory preferred)
@@ -1247,7 +1247,7 @@ namespace _3D_Viewer_V2
                         Owner = this
                     };
 
-                    windowSTL.Closing += W_Closing;
+                    windowSTL.Closing += ModeWindow_Closing;
                     windowSTL.Show();
 
                 }
@@ -1263,7 +1263,7 @@ namespace _3D_Viewer_V2
                         Owner = this
                     };
 
-                    windowPlane.Closing += W_Closing;
+                    windowPlane.Closing += ModeWindow_Closing;
                     windowPlane.Show();
                 }
                 else if (System.Windows.Application.Current.Properties["PassedArgument"].ToString() == "SEGMENTATION_WIZARD")
@@ -1278,7 +1278,7 @@ namespace _3D_Viewer_V2
                         Owner = this
                     };
 
-                    windowSegmentation.Closing += W_Closing;
+                    windowSegmentation.Closing += ModeWindow_Closing;
                     windowSegmentation.Show();
                 }
             }
@@ -1442,7 +1442,7 @@ namespace _3D_Viewer_V2
                 Visibility = System.Windows.Visibility.Collapsed;
 
                 var planeViewer = new Galsavel._3DViewerV2.PlaneViewerWindow { Owner = this };
-                planeViewer.Closing += W_Closing;
+                planeViewer.Closing += ModeWindow_Closing;
                 planeViewer.Show();
             }
             else if (win.SelectedMode == StartModeWindow.StartMode.STLWizards)
@@ -1454,7 +1454,7 @@ namespace _3D_Viewer_V2
                 {
                     Owner = this
                 };
-                stlWizard.Closing += W_Closing;
+                stlWizard.Closing += ModeWindow_Closing;
                 stlWizard.Show();
             }
             else if (win.SelectedMode == StartModeWindow.StartMode.SegmentationWizard)
@@ -1466,7 +1466,7 @@ namespace _3D_Viewer_V2
                 {
                     Owner = this
                 };
-                segmentationWizard.Closing += W_Closing;
+                segmentationWizard.Closing += ModeWindow_Closing;
                 segmentationWizard.Show();
             }
         }
@@ -1474,7 +1474,7 @@ namespace _3D_Viewer_V2
         /// <summary>
         /// Closing any mode window closes this window and ends the application.
         /// </summary>
-        private void W_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void ModeWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             Close();
             Application.Current.Shutdown();
