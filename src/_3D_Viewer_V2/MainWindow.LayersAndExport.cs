@@ -213,8 +213,8 @@ namespace _3D_Viewer_V2
                     layer.ApplyConfig(HookBg);
                     bgHook = true;
 
-                    // AI prompt semantics: before processing, publish the BRIGHTEST layer copy only
-                    vtkImageData aiInput = layer.Original; // SuppressFilters=true → effectively original
+                    // Before processing, publish the BRIGHTEST layer copy only
+                    vtkImageData publishedVolume = layer.Original; // SuppressFilters=true → effectively original
                     try
                     {
                         if (Layers.Count > 0)
@@ -225,12 +225,12 @@ namespace _3D_Viewer_V2
                                 .FirstOrDefault(x => x?.Original != null);
 
                             if (brightest?.Original != null)
-                                aiInput = brightest.Original;
+                                publishedVolume = brightest.Original;
                         }
                     }
                     catch { }
 
-                    PublishAI3DVolume(aiInput);
+                    PublishCurrent3DVolume(publishedVolume);
 
                     // Bg-only copy
                     try
@@ -981,7 +981,7 @@ namespace _3D_Viewer_V2
         /// projections and the sample info read, until UpdateVolumeFromComposite replaces it. A
         /// null volume changes nothing.
         /// </summary>
-        private void PublishAI3DVolume(vtkImageData volume)
+        private void PublishCurrent3DVolume(vtkImageData volume)
         {
             if (volume == null) return;
             _currentVolumeImage = volume;
