@@ -48,9 +48,7 @@ namespace _3D_Viewer_V2
 
         private double DenormalizeValue(double n, double oldMin, double oldMax, double newMin, double newMax)
         {
-            double abs = n * (newMax - newMin) + newMin;
-
-            return abs;
+            return n * (newMax - newMin) + newMin;
         }
 
         /// <summary>
