@@ -14,7 +14,6 @@ namespace _3D_Viewer_V2
 {
     public partial class StlExportWizardWindow : Window
     {
-        // ✅ Apply Z-band to a volume
         private static void ApplyDetailBandToVolumeInPlace(byte[] base01, byte[] detail01, int w, int h, int d, int dir, double cutPct, double bandPct)
         {
             // Copies detail into base for one slab of the volume, laid out as d slices of w*h

@@ -1,4 +1,3 @@
-// File: StlExportWizardWindow.xaml.cs
 using System;
 using System.Collections.Generic;
 using System.IO;
