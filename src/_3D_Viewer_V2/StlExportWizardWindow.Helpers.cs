@@ -478,7 +478,7 @@ namespace _3D_Viewer_V2
                     try
                     {
                         var mapper = vtkPolyDataMapper.New();
-                        mapper.SetInput((vtkPolyData)poly);
+                        mapper.SetInput(poly);
                         mapper.ScalarVisibilityOff();
 
                         _actor.SetMapper(mapper);

@@ -670,9 +670,9 @@ namespace _3D_Viewer_V2
             // Traverse only if items exist (prevents InitTraversal crash)
             vtkActorCollection actors = renderer.GetActors();
             // An empty collection is checked first, because traversing it is unsafe.
-            if (actors != null && ((vtkCollection)actors).GetNumberOfItems() != 0)
+            if (actors != null && actors.GetNumberOfItems() != 0)
             {
-                ((vtkCollection)actors).InitTraversal();
+                actors.InitTraversal();
                 return actors.GetNextActor();
             }
 
