@@ -142,15 +142,15 @@ namespace _3D_Viewer_V2
 
             if (dir == 0 || dir == 1)
             {
-                bool keepMinSide = dir == 0;
-                int cut = GetOccupiedCutPlane(minX, maxX, keepMinSide ? -1 : 1, cutDepthPct);
+                bool removeMinSide = dir == 0;
+                int cut = GetOccupiedCutPlane(minX, maxX, removeMinSide ? -1 : 1, cutDepthPct);
                 int spanX = maxX - minX + 1;
                 // The band is at least one voxel thick and at most half the occupied span. For
-                // example, spanX=100 with detailDepthPct=15 gives 15 voxels. When keepMinSide is
+                // example, spanX=100 with detailDepthPct=15 gives 15 voxels. When removeMinSide is
                 // true and cut=60, x runs from 60 to 74, clamped to maxX.
                 int bandVoxels = Math.Max(1, (int)Math.Round(spanX * Math.Min(0.50, detailDepthPct / 100.0)));
-                int x0 = keepMinSide ? cut : Math.Max(minX, cut - bandVoxels + 1);
-                int x1 = keepMinSide ? Math.Min(maxX, cut + bandVoxels - 1) : cut;
+                int x0 = removeMinSide ? cut : Math.Max(minX, cut - bandVoxels + 1);
+                int x1 = removeMinSide ? Math.Min(maxX, cut + bandVoxels - 1) : cut;
                 for (int z = minZ; z <= maxZ; z++)
                 {
                     int zBase = z * sliceLen;
@@ -165,12 +165,12 @@ namespace _3D_Viewer_V2
 
             if (dir == 2 || dir == 3)
             {
-                bool keepMinSide = dir == 2;
-                int cut = GetOccupiedCutPlane(minY, maxY, keepMinSide ? -1 : 1, cutDepthPct);
+                bool removeMinSide = dir == 2;
+                int cut = GetOccupiedCutPlane(minY, maxY, removeMinSide ? -1 : 1, cutDepthPct);
                 int spanY = maxY - minY + 1;
                 int bandRows = Math.Max(1, (int)Math.Round(spanY * Math.Min(0.50, detailDepthPct / 100.0)));
-                int y0 = keepMinSide ? cut : Math.Max(minY, cut - bandRows + 1);
-                int y1 = keepMinSide ? Math.Min(maxY, cut + bandRows - 1) : cut;
+                int y0 = removeMinSide ? cut : Math.Max(minY, cut - bandRows + 1);
+                int y1 = removeMinSide ? Math.Min(maxY, cut + bandRows - 1) : cut;
                 for (int z = minZ; z <= maxZ; z++)
                 {
                     int zBase = z * sliceLen;
@@ -182,12 +182,12 @@ namespace _3D_Viewer_V2
 
             if (dir == 4 || dir == 5)
             {
-                bool keepMinSide = dir == 4;
-                int cut = GetOccupiedCutPlane(minZ, maxZ, keepMinSide ? -1 : 1, cutDepthPct);
+                bool removeMinSide = dir == 4;
+                int cut = GetOccupiedCutPlane(minZ, maxZ, removeMinSide ? -1 : 1, cutDepthPct);
                 int spanZ = maxZ - minZ + 1;
                 int bandSlices = Math.Max(1, (int)Math.Round(spanZ * Math.Min(0.50, detailDepthPct / 100.0)));
-                int z0 = keepMinSide ? cut : Math.Max(minZ, cut - bandSlices + 1);
-                int z1 = keepMinSide ? Math.Min(maxZ, cut + bandSlices - 1) : cut;
+                int z0 = removeMinSide ? cut : Math.Max(minZ, cut - bandSlices + 1);
+                int z1 = removeMinSide ? Math.Min(maxZ, cut + bandSlices - 1) : cut;
                 // Each slice in the band is copied within the occupied X and Y bounds.
                 for (int z = z0; z <= z1; z++)
                     for (int y = minY; y <= maxY; y++)
@@ -205,17 +205,17 @@ namespace _3D_Viewer_V2
             int sliceLen = w * h;
             if (dir == 0 || dir == 1)
             {
-                bool keepMinSide = dir == 0;
+                bool removeMinSide = dir == 0;
                 // For dir 0 the voxels from minX to cut-1 are cleared and cut..maxX remain. For
                 // dir 1 the voxels after cut are cleared.
-                int cut = GetOccupiedCutPlane(minX, maxX, keepMinSide ? -1 : 1, cutDepthPct);
+                int cut = GetOccupiedCutPlane(minX, maxX, removeMinSide ? -1 : 1, cutDepthPct);
                 for (int z = minZ; z <= maxZ; z++)
                 {
                     int zBase = z * sliceLen;
                     for (int y = minY; y <= maxY; y++)
                     {
                         int row = zBase + y * w;
-                        if (keepMinSide)
+                        if (removeMinSide)
                         {
                             // Only voxels inside the occupied bounds are cleared. Anything outside
                             // them is already zero, so the result matches a full-frame clear at
@@ -233,12 +233,12 @@ namespace _3D_Viewer_V2
 
             if (dir == 2 || dir == 3)
             {
-                bool keepMinSide = dir == 2;
-                int cut = GetOccupiedCutPlane(minY, maxY, keepMinSide ? -1 : 1, cutDepthPct);
+                bool removeMinSide = dir == 2;
+                int cut = GetOccupiedCutPlane(minY, maxY, removeMinSide ? -1 : 1, cutDepthPct);
                 for (int z = minZ; z <= maxZ; z++)
                 {
                     int zBase = z * sliceLen;
-                    if (keepMinSide)
+                    if (removeMinSide)
                     {
                         for (int y = minY; y < cut; y++) Array.Clear(vol01, zBase + y * w, w);
                     }
@@ -252,9 +252,9 @@ namespace _3D_Viewer_V2
 
             if (dir == 4 || dir == 5)
             {
-                bool keepMinSide = dir == 4;
-                int cut = GetOccupiedCutPlane(minZ, maxZ, keepMinSide ? -1 : 1, cutDepthPct);
-                if (keepMinSide)
+                bool removeMinSide = dir == 4;
+                int cut = GetOccupiedCutPlane(minZ, maxZ, removeMinSide ? -1 : 1, cutDepthPct);
+                if (removeMinSide)
                 {
                     for (int z = minZ; z < cut; z++) Array.Clear(vol01, z * sliceLen, sliceLen);
                 }
@@ -289,12 +289,12 @@ namespace _3D_Viewer_V2
 
             if (p.CutawayDir == 0 || p.CutawayDir == 1)
             {
-                bool keepMinSide = p.CutawayDir == 0;
-                int cut = GetOccupiedCutPlane(minX, maxX, keepMinSide ? -1 : 1, p.CutawayPct);
+                bool removeMinSide = p.CutawayDir == 0;
+                int cut = GetOccupiedCutPlane(minX, maxX, removeMinSide ? -1 : 1, p.CutawayPct);
                 for (int y = minY; y <= maxY; y++)
                 {
                     int row = y * w;
-                    if (keepMinSide)
+                    if (removeMinSide)
                     {
                         for (int x = minX; x < cut; x++) mask255[row + x] = 0;
                     }
@@ -306,9 +306,9 @@ namespace _3D_Viewer_V2
             }
             else if (p.CutawayDir == 2 || p.CutawayDir == 3)
             {
-                bool keepMinSide = p.CutawayDir == 2;
-                int cut = GetOccupiedCutPlane(minY, maxY, keepMinSide ? -1 : 1, p.CutawayPct);
-                if (keepMinSide)
+                bool removeMinSide = p.CutawayDir == 2;
+                int cut = GetOccupiedCutPlane(minY, maxY, removeMinSide ? -1 : 1, p.CutawayPct);
+                if (removeMinSide)
                 {
                     for (int y = minY; y < cut; y++) Array.Clear(mask255, y * w, w);
                 }
