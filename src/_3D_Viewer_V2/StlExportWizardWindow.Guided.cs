@@ -29,14 +29,14 @@ namespace _3D_Viewer_V2
         {
             // The preview works on a clone, so the settings used for export are not changed.
             ProcParams p = source.Clone();
-            int firstOneBased = Math.Max(0, p.RangeStart1Based - 1);
+            int firstIndex = Math.Max(0, p.RangeStart1Based - 1);
             // RangeEnd1Based=0 in the settings UI means "through the last file".
-            int lastOneBased = p.RangeEnd1Based <= 0
+            int lastIndex = p.RangeEnd1Based <= 0
                 ? Math.Max(0, _files.Length - 1)
                 : Math.Min(Math.Max(0, _files.Length - 1), p.RangeEnd1Based - 1);
             // A start that lies after the end is swapped instead of giving an empty range.
-            if (firstOneBased > lastOneBased) { int tmp = firstOneBased; firstOneBased = lastOneBased; lastOneBased = tmp; }
-            int selectedCount = Math.Max(1, lastOneBased - firstOneBased + 1);
+            if (firstIndex > lastIndex) { int tmp = firstIndex; firstIndex = lastIndex; lastIndex = tmp; }
+            int selectedCount = Math.Max(1, lastIndex - firstIndex + 1);
 
             p.BuildFull = true; // stable 3D marching cubes
             // The draft never builds at more than a quarter of the resolution, but keeps a lower
@@ -44,8 +44,8 @@ namespace _3D_Viewer_V2
             p.Scale01 = Math.Min(p.Scale01, 0.25);
 
             // Draft preview budget: about 90 slices of the selected range.
-            int previewSlices = Math.Max(1, (int)Math.Ceiling(selectedCount / 90.0));
-            p.ZSkip = Math.Max(p.ZSkip, previewSlices);
+            int previewStep = Math.Max(1, (int)Math.Ceiling(selectedCount / 90.0));
+            p.ZSkip = Math.Max(p.ZSkip, previewStep);
 
             // The draft keeps the gap, missing-slice and closing repairs small.
             p.ZGapMax = Math.Min(p.ZGapMax, 2);
