@@ -808,9 +808,9 @@ namespace _3D_Viewer_V2
                 alphaMax,
                 enableThresh: false,
                 surfaceDetail01: _surfaceDetail,
-                sp1: updn2DXYVoxel.Value.Value,
-                sp2: updn2DXYVoxel.Value.Value,
-                sp3: updn2DZVoxel.Value.Value,
+                spacingX: updn2DXYVoxel.Value.Value,
+                spacingY: updn2DXYVoxel.Value.Value,
+                spacingZ: updn2DZVoxel.Value.Value,
                 decode: (file, scale) =>
                 {
                     var data = DecodeAndScaleToGray8(file, scale, out int w, out int h);
@@ -861,9 +861,9 @@ namespace _3D_Viewer_V2
                 alphaMax,
                 enableThresh: true,
                 surfaceDetail01: _surfaceDetail,
-                sp1: updn2DXYVoxel.Value.Value,
-                sp2: updn2DXYVoxel.Value.Value,
-                sp3: updn2DZVoxel.Value.Value,
+                spacingX: updn2DXYVoxel.Value.Value,
+                spacingY: updn2DXYVoxel.Value.Value,
+                spacingZ: updn2DZVoxel.Value.Value,
                 decode: (file, scale) =>
                 {
                     var data = DecodeAndScaleToGray8(file, scale, out int w, out int h);

@@ -22,12 +22,12 @@ namespace _3D_Viewer_V2
         private readonly SemaphoreSlim _renderGate = new SemaphoreSlim(1, 1);
         private readonly SemaphoreSlim _buildGate = new SemaphoreSlim(1, 1);
 
-        public StlExportWizardWindow(string datasetPath, vtkImageData volumeForMeshing, double opacityLow, double opacityHigh, bool enableThresh, double surfaceDetail01, double sp1, double sp2, double sp3, Func<string, double, (byte[], int, int)> decode)
+        public StlExportWizardWindow(string datasetPath, vtkImageData volumeForSpacing, double opacityLow, double opacityHigh, bool enableThresh, double surfaceDetail01, double spacingX, double spacingY, double spacingZ, Func<string, double, (byte[], int, int)> decode)
         {
             InitializeComponent();
 
             _datasetPath = datasetPath;
-            _volumeForSpacing = volumeForMeshing;
+            _volumeForSpacing = volumeForSpacing;
             _decode = decode ?? throw new ArgumentNullException(nameof(decode));
 
             InitVtk();
@@ -49,7 +49,7 @@ namespace _3D_Viewer_V2
             LoadSliceFiles(false);
             // The spacing fields are overwritten only when a volume was supplied. With the
             // folder-only constructor they keep their XAML default of 1.
-            PrefillVoxelSizeFromDatasetIfAvailable(sp1, sp2, sp3);
+            PrefillVoxelSizeFromDatasetIfAvailable(spacingX, spacingY, spacingZ);
 
             // When thresholding is enabled, the caller's low opacity value becomes the manual
             // threshold and Otsu is turned off, so the two never compete.
@@ -119,15 +119,15 @@ namespace _3D_Viewer_V2
             }
         }
 
-        private void PrefillVoxelSizeFromDatasetIfAvailable(double sp1, double sp2, double sp3)
+        private void PrefillVoxelSizeFromDatasetIfAvailable(double spacingX, double spacingY, double spacingZ)
         {
             try
             {
                 if (_volumeForSpacing == null) return;
 
-                txtSpacingX.Text = sp1.ToString("0.########", CultureInfo.InvariantCulture);
-                txtSpacingY.Text = sp2.ToString("0.########", CultureInfo.InvariantCulture);
-                txtSpacingZ.Text = sp3.ToString("0.########", CultureInfo.InvariantCulture);
+                txtSpacingX.Text = spacingX.ToString("0.########", CultureInfo.InvariantCulture);
+                txtSpacingY.Text = spacingY.ToString("0.########", CultureInfo.InvariantCulture);
+                txtSpacingZ.Text = spacingZ.ToString("0.########", CultureInfo.InvariantCulture);
             }
             catch
             {
