@@ -21,7 +21,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Color = System.Windows.Media.Color;
 using Colors = System.Windows.Media.Colors;
-using PixelFormat = System.Windows.Media.PixelFormats;
 using WpfImage = System.Windows.Controls.Image;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
