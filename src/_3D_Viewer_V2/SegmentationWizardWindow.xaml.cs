@@ -46,9 +46,9 @@ namespace _3D_Viewer_V2
 
         private string _lastOpenDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
         private int _seedGrowMaxJump = 120;
-        private double _sx = 0.01;
-        private double _sy = 0.01;
-        private double _sz = 0.01;
+        private double _spacingX = 0.01;
+        private double _spacingY = 0.01;
+        private double _spacingZ = 0.01;
 
         private readonly LabelOverlayRenderer _overlayRenderer = new LabelOverlayRenderer();
 
@@ -886,20 +886,20 @@ namespace _3D_Viewer_V2
         }
         public double SpacingX
         {
-            get => _sx;
-            set { _sx = Math.Max(1e-9, value); On(nameof(SpacingX)); }
+            get => _spacingX;
+            set { _spacingX = Math.Max(1e-9, value); On(nameof(SpacingX)); }
         }
 
         public double SpacingY
         {
-            get => _sy;
-            set { _sy = Math.Max(1e-9, value); On(nameof(SpacingY)); }
+            get => _spacingY;
+            set { _spacingY = Math.Max(1e-9, value); On(nameof(SpacingY)); }
         }
 
         public double SpacingZ
         {
-            get => _sz;
-            set { _sz = Math.Max(1e-9, value); On(nameof(SpacingZ)); }
+            get => _spacingZ;
+            set { _spacingZ = Math.Max(1e-9, value); On(nameof(SpacingZ)); }
         }
 
 
@@ -911,7 +911,7 @@ namespace _3D_Viewer_V2
             long voxels = 0;
             byte target = SelectedLabel.Id;
 
-            int planeCount = _labels.Width * _labels.Height;
+            int planePixels = _labels.Width * _labels.Height;
 
             // Counts the selected label's voxels in every slice, scanning each plane from its
             // offset.
@@ -919,7 +919,7 @@ namespace _3D_Viewer_V2
             {
                 _labels.GetSlice(z, out byte[] data, out int off, out int _);
 
-                for (int i = 0; i < planeCount; i++)
+                for (int i = 0; i < planePixels; i++)
                     if (data[off + i] == target)
                         voxels++;
             }
@@ -1618,9 +1618,9 @@ namespace _3D_Viewer_V2
             // The ListBox is the source of truth here. Ids of components hidden by the area filter
             // in BuildComponentList cannot stay selected through this path.
             _selectedComponents.Clear();
-            foreach (var obj in lbComponents.SelectedItems)
+            foreach (var item in lbComponents.SelectedItems)
             {
-                if (obj is ComponentItem ci) _selectedComponents.Add(ci.Id);
+                if (item is ComponentItem ci) _selectedComponents.Add(ci.Id);
             }
 
             ComponentInfo = $"Components: {Math.Max(0, _ccCount - 1)} | Selected: {_selectedComponents.Count}";
@@ -2247,10 +2247,10 @@ namespace _3D_Viewer_V2
             {
                 for (int z = 0; z < _source.Count; z++)
                 {
-                    _labels.GetSlice(z, out var labCopy, out int off, out int len);
+                    _labels.GetSlice(z, out var lab, out int off, out int len);
                     // Copy the slice once into a compact buffer for the renderer
                     byte[] sliceData = new byte[len];
-                    Buffer.BlockCopy(labCopy, off, sliceData, 0, len);
+                    Buffer.BlockCopy(lab, off, sliceData, 0, len);
 
                     // Build the WriteableBitmap and encode on the UI thread for safety.
                     Dispatcher.Invoke(() =>
