@@ -430,8 +430,8 @@ namespace _3D_Viewer_V2
             double newZoom = oldZoom * factor;
 
             // Clamp zoom
-            double minZoom = Math.Max(0.02, GetFitZoom() * 0.25);
-            double maxZoom = 40.0;
+            double minZoom = GetMinZoom();
+            double maxZoom = GetMaxZoom();
             newZoom = Math.Max(minZoom, Math.Min(maxZoom, newZoom));
 
             // Compute image coords under the mouse BEFORE zoom
@@ -1140,7 +1140,7 @@ namespace _3D_Viewer_V2
             double fit = Math.Min(vw / BaseBitmap.PixelWidth, vh / BaseBitmap.PixelHeight);
 
             // keep zoom within bounds used by your clamp logic
-            Zoom = Math.Max(0.01, Math.Min(40.0, fit));
+            Zoom = Math.Max(0.01, Math.Min(GetMaxZoom(), fit));
 
             // Reset the pan; the clamp below centers the image when it fits
             if (resetPan)
