@@ -225,14 +225,12 @@ namespace _3D_Viewer_V2
             InitializeComponent();
             DataContext = this;
 
-            // keep your defaults
             Labels.Add(new LabelDefinition(1, "Label 1", Colors.Lime));
             Labels.Add(new LabelDefinition(2, "Label 2", Colors.Orange));
             Labels.Add(new LabelDefinition(3, "Label 3", Colors.Cyan));
             SelectedLabel = Labels[0];
             _overlayRenderer.SetLabelColors(Labels);
 
-            // keep update info
             UpdateThresholdInfo();
             UpdateThresholdPreviewVisibility();
 
