@@ -18,12 +18,12 @@ using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using Math = System.Math;
 using Size = System.Drawing.Size;
 using Timer = System.Windows.Forms.Timer;
-using Window = Syncfusion.Windows.Shared.ChromelessWindow;
+using ChromelessWindow = Syncfusion.Windows.Shared.ChromelessWindow;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace Galsavel._3DViewerV2
 {
-    public partial class PlaneViewerWindow : Window
+    public partial class PlaneViewerWindow : ChromelessWindow
     {
         private RenderWindowControl _rwControl;
         private vtkRenderer _renderer;
