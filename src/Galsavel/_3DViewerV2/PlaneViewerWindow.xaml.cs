@@ -504,7 +504,7 @@ namespace Galsavel._3DViewerV2
                 // ShallowCopy shares the append output's arrays instead of duplicating voxels.
                 // _baseVolume is the object the planes and outline hold, so its identity stays
                 // stable while the data behind it changes.
-                _baseVolume.ShallowCopy(vtkImageData.SafeDownCast(_append.GetOutput()));
+                _baseVolume.ShallowCopy(_append.GetOutput());
                 // Apply spacing for planes
                 double scaleXY = _settings.ScaleXY;
                 // Downscaling the pixels makes each one cover more physical distance, so the
@@ -903,7 +903,7 @@ namespace Galsavel._3DViewerV2
         {
             try
             {
-                var d = vtkImageData.SafeDownCast(_append.GetOutput());
+                var d = _append.GetOutput();
                 if (d == null) return;
 
                 if (_baseVolume == null) _baseVolume = vtkImageData.New();
