@@ -1174,38 +1174,38 @@ namespace Galsavel._3DViewerV2
         #region Decode and Scale to Gray8
         static byte[] DecodeAndScaleToGray8(string file, double scaleXY, out int outW, out int outH)
         {
-            using (var bmp0 = new Bitmap(file))
+            using (var source = new Bitmap(file))
             {
                 // Each dimension is truncated and kept at least 1, so a 3-pixel edge at 10% still
                 // yields one pixel.
-                int w = Math.Max(1, (int) (bmp0.Width * scaleXY));
-                int h = Math.Max(1, (int) (bmp0.Height * scaleXY));
+                int w = Math.Max(1, (int) (source.Width * scaleXY));
+                int h = Math.Max(1, (int) (source.Height * scaleXY));
 
                 // Graphics.FromImage cannot draw into an indexed bitmap, so a palette image is
                 // first redrawn into 24-bit RGB.
-                using (Bitmap bmp1 = (bmp0.PixelFormat & PixelFormat.Indexed) != 0
-                           ? new Bitmap(bmp0.Width, bmp0.Height, PixelFormat.Format24bppRgb)
-                           : (Bitmap) bmp0.Clone())
+                using (Bitmap unindexed = (source.PixelFormat & PixelFormat.Indexed) != 0
+                           ? new Bitmap(source.Width, source.Height, PixelFormat.Format24bppRgb)
+                           : (Bitmap) source.Clone())
                 {
-                    if ((bmp0.PixelFormat & PixelFormat.Indexed) != 0)
+                    if ((source.PixelFormat & PixelFormat.Indexed) != 0)
                     {
-                        using (var g = Graphics.FromImage(bmp1))
+                        using (var g = Graphics.FromImage(unindexed))
                         {
                             g.InterpolationMode = InterpolationMode.Bilinear;
-                            g.DrawImage(bmp0, 0, 0, bmp0.Width, bmp0.Height);
+                            g.DrawImage(source, 0, 0, source.Width, source.Height);
                         }
                     }
 
-                    using (Bitmap bmp2 = new Bitmap(w, h, PixelFormat.Format24bppRgb))
+                    using (Bitmap scaled = new Bitmap(w, h, PixelFormat.Format24bppRgb))
                     {
-                        using (var g = Graphics.FromImage(bmp2))
+                        using (var g = Graphics.FromImage(scaled))
                         {
                             g.InterpolationMode = InterpolationMode.HighQualityBilinear;
-                            g.DrawImage(bmp1, 0, 0, w, h);
+                            g.DrawImage(unindexed, 0, 0, w, h);
                         }
 
                         Rectangle rect = new Rectangle(0, 0, w, h);
-                        var data = bmp2.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                        var data = scaled.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 
                         byte[] gray = new byte[w * h];
                         // The stride can include padding past w*3 bytes, so each full row is
@@ -1227,7 +1227,7 @@ namespace Galsavel._3DViewerV2
                             }
                         }
 
-                        bmp2.UnlockBits(data);
+                        scaled.UnlockBits(data);
                         outW = w;
                         outH = h;
                         return gray;
