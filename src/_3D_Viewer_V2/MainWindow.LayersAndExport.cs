@@ -529,8 +529,6 @@ namespace _3D_Viewer_V2
 
             if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
 
-            int skip = 1;
-
             _exportCts = new CancellationTokenSource();
             _exportCancelRequested = false;
             _isExporting = true;

@@ -19,17 +19,8 @@ using UpDown = Syncfusion.Windows.Shared.UpDown;
 using Path = System.IO.Path;
 using Color = System.Windows.Media.Color;
 
-using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Media.Imaging;
-using Kitware.VTK;
-using Microsoft.Win32;
-using Newtonsoft.Json;
 using Syncfusion.Windows.Shared;
 using System.Text.RegularExpressions;
 using ColorConverter = System.Windows.Media.ColorConverter;
