@@ -257,7 +257,7 @@ namespace _3D_Viewer_V2
         
         private void MeasurementColorBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // 'sender' is your Border (the colour swatch)
+            // 'sender' is the Border (the colour swatch)
             if (sender is Border border && border.DataContext is Measurement m)
             {
                 var dlg = new WinForms.ColorDialog
@@ -534,7 +534,7 @@ namespace _3D_Viewer_V2
             }));
         }
 
-        // Call this when sliders/paths/etc. change in your app
+        // Call this when sliders/paths/etc. change
         private void MarkLiveSettingsDirty()
         {
             if (_liveRunning) _liveSettingsDirty = true;
@@ -595,14 +595,14 @@ namespace _3D_Viewer_V2
 
                     // IMPORTANT:
                     // Make the path the loader uses reflect the current folder.
-                    // If your loader picks the "first image" as the volume source,
+                    // If the loader picks the "first image" as the volume source,
                     // set currentLoadedPath to the latest batch's first file:
                     string seedFile = files.Length > 0 ? files[0] : null;
                     if (seedFile != null)
-                        currentLoadedPath = seedFile; // updates "base" folder for your loader
+                        currentLoadedPath = seedFile; // updates "base" folder for the loader
 
-                    // Call your existing TIFF/folder loader.
-                    // It will apply your UI settings (skip/crop/flip/colour/etc).
+                    // Call the existing TIFF/folder loader.
+                    // It will apply the UI settings (skip/crop/flip/colour/etc).
                     // As Refresh render does, the slice range is first set for the folder's
                     // files as they are now.
                     Dispatcher.Invoke(() =>

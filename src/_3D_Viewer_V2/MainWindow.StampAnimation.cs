@@ -70,7 +70,7 @@ namespace _3D_Viewer_V2
                 bool show = hasVisibilityList ? visibleIds.Contains(m.Id) : true;
                 m.IsVisible = show;
 
-                // ✅ Always ensure the line exists and is updated
+                // Always ensure the line exists and is updated
                 CreateOrUpdateLine(m);
             }
 

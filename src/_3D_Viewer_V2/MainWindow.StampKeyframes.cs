@@ -453,7 +453,7 @@ namespace _3D_Viewer_V2
 
         private void DeleteStamp_Click(object sender, RoutedEventArgs e)
         {
-            // If you’re binding the button in the list, get the item's DataContext
+            // The button is bound in the list: get the item's DataContext
             Stamp stamp = (sender as Button)?.DataContext as Stamp;
 
             if (stamp != null)

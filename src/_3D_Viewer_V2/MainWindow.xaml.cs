@@ -773,7 +773,7 @@ namespace _3D_Viewer_V2
             if (item is System.Windows.Controls.ComboBoxItem cb)
                 return cb.Content?.ToString() ?? "";
 
-            // If you're using direct strings in the ComboBox (not ComboBoxItem)
+            // Direct strings in the ComboBox (not ComboBoxItem)
             return item.ToString() ?? "";
         }
 
