@@ -76,7 +76,7 @@ namespace _3D_Viewer_V2
                         if (ksize <= 1) ksize = 3;
                         if (ksize % 2 == 0) ksize++; // Sobel requires odd in many builds
 
-                        // gray is your CV_8UC1 (after GaussianBlur)
+                        // gray is CV_8UC1 (after GaussianBlur)
                         CvInvoke.Sobel(gray, gx, DepthType.Cv16S, 1, 0, ksize);
                         CvInvoke.Sobel(gray, gy, DepthType.Cv16S, 0, 1, ksize);
 
