@@ -1137,7 +1137,7 @@ namespace _3D_Viewer_V2
 
             double fit = Math.Min(vw / BaseBitmap.PixelWidth, vh / BaseBitmap.PixelHeight);
 
-            // keep zoom within bounds used by your clamp logic
+            // keep zoom within bounds used by the clamp logic
             Zoom = Math.Max(0.01, Math.Min(GetMaxZoom(), fit));
 
             // Reset the pan; the clamp below centers the image when it fits
