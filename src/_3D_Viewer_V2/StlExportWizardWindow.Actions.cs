@@ -694,7 +694,7 @@ namespace _3D_Viewer_V2
 
             // Direction 0 puts the band from column cutX rightward. For example, w = 1000, pct =
             // 25 and detPct = 5 give columns 250 to 299.
-            if (dir == 0)
+            if (dir == (int)CutawayDirection.Left)
             {
                 int a = cutX;
                 int b = a;
@@ -706,7 +706,7 @@ namespace _3D_Viewer_V2
                         printableMask255[row + x] = detailMask255[row + x];
                 }
             }
-            else if (dir == 1)
+            else if (dir == (int)CutawayDirection.RightToLeft)
             {
                 // Direction 1 mirrors this from the right edge. With the same numbers, start =
                 // 750, so the band covers columns 700 to 749.
@@ -720,7 +720,7 @@ namespace _3D_Viewer_V2
                         printableMask255[row + x] = detailMask255[row + x];
                 }
             }
-            else if (dir == 2)
+            else if (dir == (int)CutawayDirection.Top)
             {
                 // Directions 2 and 3 apply the same rule to rows. Whole rows are copied at once,
                 // and because the arrays are bytes, the byte offsets equal the element indices.
@@ -733,7 +733,7 @@ namespace _3D_Viewer_V2
                     Buffer.BlockCopy(detailMask255, row, printableMask255, row, w);
                 }
             }
-            else if (dir == 3)
+            else if (dir == (int)CutawayDirection.BottomToTop)
             {
                 // For example, h = 800, pct = 25 and detPct = 5 give cutY = 200 and dy = 40, so
                 // the band covers rows 560 to 599.
@@ -746,7 +746,7 @@ namespace _3D_Viewer_V2
                     Buffer.BlockCopy(detailMask255, row, printableMask255, row, w);
                 }
             }
-            else if (dir == 4)
+            else if (dir == (int)CutawayDirection.Closer)
             {
                 // Directions 4 and 5 work along the stack. A slice inside the band gets the whole
                 // detail mask, and other slices are left untouched. For example, 200 slices with
@@ -757,7 +757,7 @@ namespace _3D_Viewer_V2
                 if (sliceIndex0Based >= a && sliceIndex0Based < b)
                     Buffer.BlockCopy(detailMask255, 0, printableMask255, 0, w * h);
             }
-            else if (dir == 5)
+            else if (dir == (int)CutawayDirection.FartherToCloser)
             {
                 // Direction 5 mirrors this from the last slice. With the same numbers, start =
                 // 150, so the band covers slices 140 to 149. Directions above 5 change nothing.

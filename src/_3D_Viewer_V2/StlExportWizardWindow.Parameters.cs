@@ -49,13 +49,13 @@ namespace _3D_Viewer_V2
             // Even dir values measure the cut from the low end of an axis and odd values from the
             // high end: 0/1 are X, 2/3 are Y, 4/5 are Z. The band lies on the kept side of the cut
             // plane.
-            if (dir == 0)
+            if (dir == (int)CutawayDirection.Left)
             {
                 int a = cutX;
                 x0 = Clamp(a, 0, w);
                 x1 = Clamp(a + bandX, 0, w);
             }
-            else if (dir == 1)
+            else if (dir == (int)CutawayDirection.RightToLeft)
             {
                 // Mirror of dir 0: with w=200 and cutX=50 the plane sits at x=150 and the band
                 // covers [150-band, 150).
@@ -63,19 +63,19 @@ namespace _3D_Viewer_V2
                 x0 = Clamp(a - bandX, 0, w);
                 x1 = Clamp(a, 0, w);
             }
-            else if (dir == 2)
+            else if (dir == (int)CutawayDirection.Top)
             {
                 int a = cutY;
                 y0 = Clamp(a, 0, h);
                 y1 = Clamp(a + bandY, 0, h);
             }
-            else if (dir == 3)
+            else if (dir == (int)CutawayDirection.BottomToTop)
             {
                 int a = h - cutY;
                 y0 = Clamp(a - bandY, 0, h);
                 y1 = Clamp(a, 0, h);
             }
-            else if (dir == 4)
+            else if (dir == (int)CutawayDirection.Closer)
             {
                 int a = cutZ;
                 z0 = Clamp(a, 0, d);

@@ -355,12 +355,12 @@ namespace _3D_Viewer_V2
 
             // Even dir values grow the band upward from the plane; odd values grow it downward,
             // ending at the plane. The two axes not cut keep their full extent.
-            if (dir == 0) { refPlane = ipX; bandThickness = wBand; x0 = refPlane; x1 = Math.Min(w - 1, refPlane + bandThickness - 1); }
-            else if (dir == 1) { refPlane = ipX; bandThickness = wBand; x1 = refPlane; x0 = Math.Max(0, refPlane - bandThickness + 1); }
-            else if (dir == 2) { refPlane = ipY; bandThickness = hBand; y0 = refPlane; y1 = Math.Min(h - 1, refPlane + bandThickness - 1); }
-            else if (dir == 3) { refPlane = ipY; bandThickness = hBand; y1 = refPlane; y0 = Math.Max(0, refPlane - bandThickness + 1); }
-            else if (dir == 4) { refPlane = ipZ; bandThickness = dBand; z0 = refPlane; z1 = Math.Min(d - 1, refPlane + bandThickness - 1); }
-            else if (dir == 5) { refPlane = ipZ; bandThickness = dBand; z1 = refPlane; z0 = Math.Max(0, refPlane - bandThickness + 1); }
+            if (dir == (int)CutawayDirection.Left) { refPlane = ipX; bandThickness = wBand; x0 = refPlane; x1 = Math.Min(w - 1, refPlane + bandThickness - 1); }
+            else if (dir == (int)CutawayDirection.RightToLeft) { refPlane = ipX; bandThickness = wBand; x1 = refPlane; x0 = Math.Max(0, refPlane - bandThickness + 1); }
+            else if (dir == (int)CutawayDirection.Top) { refPlane = ipY; bandThickness = hBand; y0 = refPlane; y1 = Math.Min(h - 1, refPlane + bandThickness - 1); }
+            else if (dir == (int)CutawayDirection.BottomToTop) { refPlane = ipY; bandThickness = hBand; y1 = refPlane; y0 = Math.Max(0, refPlane - bandThickness + 1); }
+            else if (dir == (int)CutawayDirection.Closer) { refPlane = ipZ; bandThickness = dBand; z0 = refPlane; z1 = Math.Min(d - 1, refPlane + bandThickness - 1); }
+            else if (dir == (int)CutawayDirection.FartherToCloser) { refPlane = ipZ; bandThickness = dBand; z1 = refPlane; z0 = Math.Max(0, refPlane - bandThickness + 1); }
             else return;
 
             int bw = (x1 - x0 + 1);
